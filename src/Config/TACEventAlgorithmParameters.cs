@@ -1,0 +1,9 @@
+namespace TACLibrary.Config
+{
+    public enum EventAlgorithmOption
+    {
+        Both,
+        EventPointer,
+        EventEstimation,
+    }
+}

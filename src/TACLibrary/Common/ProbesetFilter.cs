@@ -1,0 +1,13 @@
+using Affymetrix.Common.Utils;
+using TACLibrary.Config;
+using TACLibrary.Table;
+
+namespace TACLibrary.ProbesetFilter
+{
+    public enum FilterRelationship
+    {
+        And,
+        Or
+    }
+
+}

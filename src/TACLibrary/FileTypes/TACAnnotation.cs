@@ -1,0 +1,20 @@
+using Affymetrix.Common.Utils;
+using System;
+using TACLibrary.Common;
+using TACLibrary.Fusion;
+using TACLibrary.ProbesetTranscript;
+
+namespace TACLibrary.Config
+{
+    public interface IAlgorithmParameter
+    {
+        string Name { get; }
+        string Description { get; }
+        string Type { get; }
+        string AlgorithmString { get; }
+        bool Required { get; }
+        string Default { get; }
+        string Min { get; }
+        string Max { get; }
+    }
+}

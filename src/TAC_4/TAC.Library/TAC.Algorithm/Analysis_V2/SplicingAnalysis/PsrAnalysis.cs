@@ -1,0 +1,11 @@
+namespace TACLibrary.SplicingAnalysis
+{
+    public class PsrAnalysis : ProbeAnalysis
+    {
+        public PsrAnalysis(string id, int rowIndex)
+            : base(id, rowIndex)
+        {
+           
+        }
+    }
+}
