@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TACLibrary.Utility;
 
 namespace TACLibrary.ProbesetFilter
 {

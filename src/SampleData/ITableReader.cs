@@ -1,4 +1,3 @@
-using Affymetrix.Common.Utils;
 using System.Collections;
 using System.Collections.Generic;
 

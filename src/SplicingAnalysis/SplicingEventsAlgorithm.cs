@@ -5,7 +5,6 @@ using System.Threading;
 using TACLibrary.Analysis;
 using TACLibrary.Config;
 using TACLibrary.Table;
-using TACLibrary.Utility;
 
 namespace TACLibrary.SplicingAnalysis
 {
@@ -72,7 +71,7 @@ namespace TACLibrary.SplicingAnalysis
             foreach (var contrast in contrastMatrix.Contrasts)
             {
                 _cancellationToken.ThrowIfCancellationRequested();
-                if (contrast.ContrastType == ContrastType.IG)
+                if (contrast.ContrastType == ContrastType.Normal)
                 {
                     var expCol1 = tcTable.GetColumn<bool>(new ColumnIdentifier(ColumnKeys_Analysis.Group_IsExpressed.G1Key, contrast.ContrastIndex), false);
                     var expCol2 = tcTable.GetColumn<bool>(new ColumnIdentifier(ColumnKeys_Analysis.Group_IsExpressed.G2Key, contrast.ContrastIndex), false);
@@ -134,7 +133,7 @@ namespace TACLibrary.SplicingAnalysis
 
             foreach (var contrast in contrastMatrix.Contrasts)
             {
-                if (contrast.ContrastType != ContrastType.IG) continue;
+                if (contrast.ContrastType != ContrastType.Normal) continue;
 
                 var outputType = (ITableColumn<string>)pjTable.AddColumn(new ColumnIdentifier("event_estimation_type_as", contrast.ContrastIndex), "Event Estimation Name", TableColumnType.Normal, TableValueType.String, default(bool?), null, true);
                 var outputScore = (ITableColumn<float>)pjTable.AddColumn(new ColumnIdentifier("event_estimation_score_as", contrast.ContrastIndex), "Event Estimation Score", TableColumnType.Normal, TableValueType.Float, default(bool?), null, default(bool?));

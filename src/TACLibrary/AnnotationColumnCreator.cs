@@ -28,7 +28,7 @@ namespace TACLibrary
 
         public int DataIndex => this.ColumnIndex2;
 
-        public AnnotationColumnInfo(string columnName, string columnDisplayName, string columnKey, int subfieldIndex, int filterSubfieldIndex = -1, string filterText = null)
+        public AnnotationColumnInfo(string columnName, string columnDisplayName, string columnKey, int subfieldIndex = -1, int filterSubfieldIndex = -1, string filterText = null)
         {
             this.ColumnName = columnName;
             this.ColumnDisplayName = columnDisplayName;

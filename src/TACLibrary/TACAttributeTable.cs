@@ -246,7 +246,7 @@ namespace TACLibrary
                     }
 
                     _levels = set.ToList();
-                    _levels.Sort(new AlphaNumericComparer());
+                    _levels.Sort(new AlphaNumericComparer(-1, 1));
                 }
 
                 return _levels;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.Runtime.Caching;
 
-using H5Util;
 
 using TACLibrary.Table;
 

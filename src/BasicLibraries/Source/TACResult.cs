@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Xml;
 using System.Xml.XPath;
-using HDF5DotNet;
 using TACLibrary.Analysis;
 using TACLibrary.Config;
 using TACLibrary.GeneList;
@@ -120,7 +119,7 @@ namespace TACLibrary
             var factorColumns = new List<string>();
             foreach (var column in attributeTable.Columns)
             {
-                if (column.ColumnType == AttributeColumnType.Factor)
+                if (column.ColumnType == TACAttributeColumnType.Factor)
                 {
                     factorColumns.Add("ATTR_" + column.ColumnName);
 

@@ -118,7 +118,7 @@ namespace TACLibrary.Analysis
 
         public void Read()
         {
-            if (_tacResult.AnalysisType == AnalysisType.Gene)
+            if (_tacResult.AnalysisType == AnalysisType.GeneExp)
             {
                 ReadSourcesOfVariation("sample", "percent_var_explained", "sources_of_variations.txt");
                 ReadSourcesOfVariation("sample", "percent_var_explained_raw", "sources_of_variations_before.txt");
@@ -126,7 +126,7 @@ namespace TACLibrary.Analysis
             }
             else if (_tacResult.AnalysisType == AnalysisType.GeneExonExp)
             {
-                if (_algorithmSettings.EventAlgorithmOption == EventAlgorithmOption.AS_TStar || _algorithmSettings.EventAlgorithmOption == EventAlgorithmOption.EventPointer)
+                if (_algorithmSettings.EventAlgorithmOption == EventAlgorithmOption.Both || _algorithmSettings.EventAlgorithmOption == EventAlgorithmOption.EventPointer)
                 {
                     ReadEventNamesTable();
                 }
@@ -239,7 +239,7 @@ namespace TACLibrary.Analysis
                 for (var i = 0; i < _attributeTable.Columns.Count; i++)
                 {
                     var attrCol = _attributeTable.Columns[i];
-                    if (attrCol.ColumnType == AttributeColumnType.Factor && attrCol.ColumnName == contrast.ContrastName)
+                    if (attrCol.ColumnType == TACAttributeColumnType.Factor && attrCol.ColumnName == contrast.ContrastName)
                     {
                         attrIndex = i;
                         break;
@@ -505,7 +505,7 @@ namespace TACLibrary.Analysis
             if (isExonLevel)
             {
                 AddColumn(tableAccessor, contrast.ContrastIndex, contrastDataGroupName, "splice_index", "splice_index_as", isExonLevel, false);
-                if (_algorithmSettings.EventAlgorithmOption == EventAlgorithmOption.AS_TStar || _algorithmSettings.EventAlgorithmOption == EventAlgorithmOption.EventPointer)
+                if (_algorithmSettings.EventAlgorithmOption == EventAlgorithmOption.Both || _algorithmSettings.EventAlgorithmOption == EventAlgorithmOption.EventPointer)
                 {
                     AddColumn(tableAccessor, contrast.ContrastIndex, contrastDataGroupName, "event_type", "event_type_as", isExonLevel, false);
                     AddColumn(tableAccessor, contrast.ContrastIndex, contrastDataGroupName, "event_pval", "event_pval_as", isExonLevel, false);
@@ -672,7 +672,7 @@ namespace TACLibrary.Analysis
                 switch (datasetType.ToLower())
                 {
                     case "string":
-                        var stringColumn = (ITableColumn<string>)tableAccessor.AddColumn(colID, colName, GetColumnType(colKey), TableValueType.String, false, isCategorical: "event_type_as" == colKey);
+                        var stringColumn = (ITableColumn<string>)tableAccessor.AddColumn(colID, colName, GetColumnType(colKey), TableValueType.String, false, indexed: "event_type_as" == colKey);
                         var stringData = _h5Reader.ReadDataset_String(dataGroupName, dataSetName);
                         stringColumn.SetValues(stringData);
                         stringColumn.Save();
@@ -686,7 +686,7 @@ namespace TACLibrary.Analysis
                     case "integer":
                         if ("event_type_as" == colKey)
                         {
-                            var eventNameColumn = (ITableColumn<string>)tableAccessor.AddColumn(colID, colName, GetColumnType(colKey), TableValueType.String, false, isCategorical: true);
+                            var eventNameColumn = (ITableColumn<string>)tableAccessor.AddColumn(colID, colName, GetColumnType(colKey), TableValueType.String, false, indexed: true);
                             var eventIntData = _h5Reader.ReadDataset_Int(dataGroupName, dataSetName);
                             
                             for (var i = 0; i < eventIntData.Length; i++)

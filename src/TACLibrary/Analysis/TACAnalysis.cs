@@ -401,7 +401,7 @@ namespace TACLibrary.Analysis
                     SplicingAnalysis.SplicingEventsAlgorithm spliceEstimation = new SplicingAnalysis.SplicingEventsAlgorithm(tacResult.AlgorithmSetting, Utils.GetLibraryFilePath(tacResult.MapFileName, _libPath, true), this._cancellationToken, pPriExonCutoff);
                     spliceEstimation.Run(tacResult, contrastMatrix);
 
-                    if(_algorithmSetting.EventAlgorithmOption == Config.EventAlgorithmOption.EventPointerAndEstimation)
+                    if(_algorithmSetting.EventAlgorithmOption == Config.EventAlgorithmOption.Both)
                     {
                         OnStepChanged("Aggregating Event Pointer and Event Estimation");
                         EventAlgorithmAggregator.Aggregate(tacResult, contrastMatrix, spliceEventCutoff);

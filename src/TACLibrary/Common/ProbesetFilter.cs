@@ -1,4 +1,3 @@
-using Affymetrix.Common.Utils;
 using TACLibrary.Config;
 using TACLibrary.Table;
 

@@ -1,5 +1,3 @@
-using Affymetrix.Common.Utils;
-using TACLibrary.ProbesetTranscript;
 
 namespace TACLibrary.Config
 {

@@ -1,8 +1,4 @@
-using Affymetrix.Common.Utils;
 using System;
-using TACLibrary.Common;
-using TACLibrary.Fusion;
-using TACLibrary.ProbesetTranscript;
 
 namespace TACLibrary.Config
 {

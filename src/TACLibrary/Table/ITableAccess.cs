@@ -35,7 +35,14 @@ namespace TACLibrary.Table
         Custom,
     }
 
-    public interface ITableAccessor
+    /// <summary>
+    /// A value of a TableValueType.Custom column.
+    /// </summary>
+    public interface ICustomColumnValue
+    {
+    }
+
+    public partial interface ITableAccessor
     {
         string TableName { get; }
         string IDColumnKey { get; }
@@ -43,19 +50,15 @@ namespace TACLibrary.Table
 
         List<ColumnInfo> Columns { get; }
 
-        bool HasColumn(ColumnIdentifier colID);
-
-        void RemoveColumn(ColumnIdentifier colID);
-
         ITableColumn AddColumn(ColumnIdentifier colID, string colName, TableColumnType colType, TableValueType valType, bool? isNullable = null, ColumnIdentifier aliasID = null, bool? indexed = null);
 
         ITableColumn GetColumn(ColumnIdentifier colID, bool inverse);
 
         ColumnInfo GetColumnInfo(ColumnIdentifier colID, bool throwOnNotFound = false);
 
-        ITableColumn<T> GetColumn<T>(ColumnIdentifier colID, bool inverse);
+        ITableColumn<T> GetColumn<T>(ColumnIdentifier colID, bool inverse = false);
 
-        ITableColumn<T> TryGetColumn<T>(ColumnIdentifier colID, bool inverse);
+        ITableColumn<T> TryGetColumn<T>(ColumnIdentifier colID, bool inverse = false);
 
         void RaiseColumnsChangedEvent(List<TableAccessorColumnChangeEventArgs> changes);
 
@@ -64,29 +67,8 @@ namespace TACLibrary.Table
         Dictionary<string, int> GetMappings();
     }
 
-    public interface ITableColumn
+    public partial interface ITableColumn<T> : ITableColumn
     {
-        ColumnIdentifier ColumnID { get; }
-        string ColumnName { get; }
-        TableColumnType ColumnType { get; }
-        TableValueType ValueType { get; }
-        bool IsNullable { get; }
-
-        string GUID { get; }
-
-        void Load();
-
-        void Save();
-    }
-
-    public interface ITableColumn<T> : ITableColumn
-    {
-        bool TryGetValue(int rowIndex, out T value);
-
-        void SetValue(int rowIndex, T value);
-
         void RemoveValue(int rowIndex);
-
-        void SetValues(T[] values);
     }
 }

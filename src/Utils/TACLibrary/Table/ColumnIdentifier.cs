@@ -6,7 +6,7 @@ namespace TACLibrary.Table
         public readonly int? ContrastIndex;
         public readonly string ID;
 
-        public ColumnIdentifier(string colKey, int? contrastIndex)
+        public ColumnIdentifier(string colKey, int? contrastIndex = null)
         {
             ColumnKey = colKey;
             ContrastIndex = contrastIndex;

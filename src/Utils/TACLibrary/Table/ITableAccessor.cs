@@ -4,20 +4,8 @@ namespace TACLibrary.Table
 {
     public delegate void TableAccessorColumnChanged(ITableAccessor accessor, TableAccessorColumnChangeEventArgs args);
 
-    public interface ITableAccessor
+    public partial interface ITableAccessor
     {
-        event TableAccessorColumnChanged ColumnChanged;
-
-        int DefaultNullValue { get; }
-        IDictionary<ColumnIdentifier, ITableColumn> Columns { get; }
-
-        /// <summary>
-        /// Get a column accessor of this table file.
-        /// </summary>
-        /// <param name="id">The identifier of the column.</param>
-        /// <param name="addIfNull">Indicates wether the system needs to fill in the table 
-        /// with <see cref="DefaultNullValue"/> .</param>
-        ITableColumn<T> GetColumn<T>(ColumnIdentifier id, bool addIfNull = false);
         /// <summary>
         /// Remvoe the specified column from table accessor.
         /// </summary>

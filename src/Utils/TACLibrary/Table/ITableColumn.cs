@@ -5,7 +5,7 @@ namespace TACLibrary.Table
     /// <summary>
     /// Interface of column of a table accessor.
     /// </summary>
-    public interface ITableColumn
+    public partial interface ITableColumn
     {
         /// <summary>
         /// Column identifier.
@@ -34,11 +34,6 @@ namespace TACLibrary.Table
         TableValueType ValueType { get; }
 
         /// <summary>
-        /// Remove value from a row.
-        /// </summary>
-        /// <param name="rowIndex"></param>
-        void RemoveValue(int rowIndex);
-        /// <summary>
         /// Save the column to disk.
         /// </summary>
         void Save();
@@ -48,7 +43,7 @@ namespace TACLibrary.Table
         void Load();
     }
 
-    public interface ITableColumn<T> : ITableColumn
+    public partial interface ITableColumn<T> : ITableColumn
     {
         void SetValue(int rowIndex, T value);
         void SetValues(T[] values);

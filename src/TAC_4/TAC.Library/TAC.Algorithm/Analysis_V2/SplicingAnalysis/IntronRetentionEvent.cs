@@ -125,7 +125,7 @@ namespace TACLibrary.SplicingAnalysis
             do
             {
                 //find neighbor outside of this event
-                n = _tc.FindAdjacentPSR(n, sameCluster: true, left: searchLeft);
+                n = _tc.FindAdjacentPSR(n, isNeighbor: true, searchLeft: searchLeft);
                 if (n == null)
                 {
                     return null;
