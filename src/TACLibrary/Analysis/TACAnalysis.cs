@@ -87,6 +87,7 @@ namespace TACLibrary.Analysis
 
         protected void OnStatusChanged(string statusMsg)
         {
+            WriteLog(statusMsg);
             try
             {
                 _statusChanged?.Invoke(statusMsg);

@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using TACLibrary.Analysis;
+using TACLibrary.Config;
+using TACLibrary.Table;
+using Xunit;
+
+namespace TACLibrary.Tests
+{
+	/// <summary>
+	/// Runs TACAnalysis as a caller does: a library folder with an array config, sample files, an attribute table,
+	/// design and contrast matrices from the helpers, then reads the .tacx back.
+	/// </summary>
+	public class AnalysisTests
+	{
+		// log2 signals of 4 transcript clusters in 6 samples (3 of group A, then 3 of group B)
+		private static readonly float[,] Signals =
+		{
+			{ 8.1f, 7.9f, 8.0f, 6.0f, 6.1f, 5.9f },
+			{ 5.0f, 5.2f, 4.9f, 5.1f, 5.0f, 5.1f },
+			{ 9.0f, 9.4f, 9.2f, 10.0f, 10.4f, 10.2f },
+			{ 3.0f, 3.2f, 3.1f, 3.1f, 2.9f, 3.0f },
+		};
+		private static readonly string[] TCs = { "TC01000001.hg.1", "TC01000002.hg.1", "TC01000003.hg.1", "TC01000004.hg.1" };
+
+		private readonly string _dir = TestEnvironment.NewFolder();
+		private readonly List<string> _status = new List<string>();
+
+		public AnalysisTests()
+		{
+			ConfigService.Instance.LibraryPath = WriteLibrary(Path.Combine(_dir, "Library"));
+			ConfigService.Instance.SetConfigValue("KeepAllTempFiles", false);
+		}
+
+		private static string WriteLibrary(string libDir)
+		{
+			Directory.CreateDirectory(libDir);
+			File.WriteAllText(Path.Combine(libDir, "TestArray.tac_array_config"),
+@"<ArrayConfig arrayType=""TestArray"" version=""1.0"">
+  <ArrayConfigVersion version=""r1"">
+    <ProbesetSummarize>
+      <MethodGroup exeName=""Q_probeset_summarize.exe"">
+        <Parameter name=""-p"" value=""TestArray.r1.pgf"" type=""file"" />
+        <Method name=""Gene Level"" chpFileSuffix=""rma-gene-full"">
+          <Parameter name=""-a"" value=""rma-sketch,dabg"" />
+        </Method>
+      </MethodGroup>
+    </ProbesetSummarize>
+    <Annotations>
+      <Annotation fileType=""TranscriptAnnotation"" fileName=""TestArray.r1.transcript.csv"" />
+    </Annotations>
+  </ArrayConfigVersion>
+</ArrayConfig>");
+			// each transcript cluster has 3 cells; cells 12-15 are background
+			File.WriteAllLines(Path.Combine(libDir, "TestArray.r1.pgf"), TCs.Select((tc, i) => tc + "\tmain\t" + (3 * i) + "," + (3 * i + 1) + "," + (3 * i + 2))
+				.Concat(new[] { "BGP1\tbgp\t12,13,14,15" }));
+			File.WriteAllLines(Path.Combine(libDir, "TestArray.r1.transcript.csv"), new[]
+			{
+				"#%genome-version=hg38",
+				"\"probeset_id\",\"seqname\",\"strand\",\"start\",\"stop\",\"gene_assignment\",\"locus type\"",
+			}.Concat(TCs.Select((tc, i) => string.Format("\"{0}\",\"chr1\",\"+\",\"{1}\",\"{2}\",\"NM_{3} // GENE{3} // gene {3}\",\"Coding\"", tc, 1000 * (i + 1), 1000 * (i + 1) + 500, i + 1))));
+			return libDir;
+		}
+
+		/// <summary>
+		/// A stand-in Calvin CHP (signals and DABG p-values) or CEL (intensities of the probes) of sample s.
+		/// </summary>
+		private string WriteSample(int s, bool cel)
+		{
+			string path = Path.Combine(_dir, "S" + (s + 1) + (cel ? ".CEL" : ".rma-gene-full.chp"));
+			var lines = new List<string> { "AFFX-CALVIN-TEXT\t1" };
+			lines.Add(cel ? "HEADER\taffymetrix-calvin-intensity\tcel-" + s : "HEADER\taffymetrix-quantification-detection-analysis\tchp-" + s);
+			lines.Add("PARAM\taffymetrix-array-type\tAscii\tTestArray");
+			lines.Add("PARAM\taffymetrix-array-id\tAscii\tarray-" + s);
+			lines.Add("END-HEADER");
+			if (cel)
+			{
+				lines.AddRange(new[] { "GROUP\tDefault Group", "DATASET\tIntensity", "COLUMN\tIntensity\tFloat", "ROWS\t16" });
+				for (int t = 0; t < TCs.Length; t++)
+					for (int p = 0; p < 3; p++)
+						lines.Add((Math.Pow(2, Signals[t, s]) * (0.9 + 0.1 * p)).ToString("R", CultureInfo.InvariantCulture));
+				lines.AddRange(new[] { "10", "12", "9", "11" });
+			}
+			else
+			{
+				lines.AddRange(new[] { "GROUP\tQuantificationDetection", "DATASET\tQuantificationDetection", "COLUMN\tProbeSetName\tAscii",
+					"COLUMN\tQuantification\tFloat", "COLUMN\tDetection\tFloat", "ROWS\t" + TCs.Length });
+				for (int t = 0; t < TCs.Length; t++)
+					lines.Add(TCs[t] + "\t" + Signals[t, s].ToString("R", CultureInfo.InvariantCulture) + "\t" + (Signals[t, s] > 4 ? "0.001" : "0.5"));
+			}
+			File.WriteAllLines(path, lines);
+			return path;
+		}
+
+		private TACAnalysis NewAnalysis(AnalysisType analysisType, bool cel, string tacxPath, CancellationToken token, string normalizationGroups = null, Action<string> status = null)
+		{
+			var table = new TACAttributeTable(6);
+			var group = new TACAttributeColumn("Group", TACAttributeColumnType.Factor, 6);
+			table.Columns.Add(group);
+			if (normalizationGroups != null)
+				table.Columns.Add(new TACAttributeColumn("Batch", TACAttributeColumnType.NormalizationGroup, 6));
+			foreach (var column in table.Columns)
+				table.ColumnDict[column.ColumnName] = column;
+			for (int s = 0; s < 6; s++)
+			{
+				string file = WriteSample(s, cel);
+				table.Rows[s] = new TACAttributeRow(s, Path.GetFileName(file), file, null, null, null, table.ColumnDict);
+				group.Values[s] = s < 3 ? "A" : "B";
+				if (normalizationGroups != null)
+					table.Columns[1].Values[s] = normalizationGroups.Substring(s, 1);
+			}
+
+			var arrayConfig = ConfigService.Instance.GetArrayConfig("TestArray", true);
+			var version = arrayConfig.Versions[0];
+			var factors = new[] { group };
+			var levels = new FactorLevelPairDictionary();
+			var design = DesignMatrixHelper.GenerateDesignMatrix(table, factors, levels);
+			var contrasts = ContrastMatrixHelper.GenerateContrastMatrix(design, table, factors, levels);
+			return new TACAnalysis(token, status ?? _status.Add, "TestArray", analysisType, ConfigService.Instance.LibraryPath, table, "Result", tacxPath,
+				Path.Combine(_dir, "out"), arrayConfig.AlgorithmSetting, version, version.ProbesetSummarize.Methods[0], design, contrasts, null, levels, null);
+		}
+
+		[Fact]
+		public void GeneLevelAnalysisOfChpFilesWritesTheLimmaResults()
+		{
+			string tacx = Path.Combine(_dir, "genes.tacx");
+			using (var analysis = NewAnalysis(AnalysisType.GeneExp, false, tacx, CancellationToken.None))
+				analysis.RunAnalysis();
+
+			using (var result = new TACResult(tacx))
+			{
+				var tc = result.TableManager.GetTableAccessor("tc_table");
+				Assert.Equal(4, tc.RowCount);
+				var contrast = result.ContrastMatrix.Contrasts.Single(c => c.ContrastType == ContrastType.Normal && c.Groups[0].Contains(0));
+				var ids = tc.GetColumn<string>(new ColumnIdentifier("TranscriptClusterID"));
+				var fold = tc.GetColumn<float>(new ColumnIdentifier("fold_change", contrast.ContrastIndex));
+				var pval = tc.GetColumn<float>(new ColumnIdentifier("contrast_pval", contrast.ContrastIndex));
+				int first = Enumerable.Range(0, 4).Single(r => ids.GetValue(r) == TCs[0]);
+				int second = Enumerable.Range(0, 4).Single(r => ids.GetValue(r) == TCs[1]);
+				// group A averages 8.0 and group B 6.0 in log2: a fold change of 2^2
+				Assert.Equal(4f, fold.GetValue(first), 3);
+				Assert.True(pval.GetValue(first) < 0.001 && pval.GetValue(second) > 0.05);
+				var expressed = tc.GetColumn<bool>(new ColumnIdentifier("group1_expressed", contrast.ContrastIndex));
+				Assert.False(expressed.GetValue(Enumerable.Range(0, 4).Single(r => ids.GetValue(r) == TCs[3])));
+				Assert.Equal("GENE1", tc.GetColumn<string>(new ColumnIdentifier("GeneSymbol")).GetValue(first));
+
+				Assert.Equal(6, result.TableManager.GetTableAccessor("sample_table").RowCount);
+				Assert.Equal(4, result.SampleReader.GeneProbesetCount);
+				Assert.True(result.PartExists("expression_summary.bin") && result.PartExists("attribute_table.xml"));
+			}
+			Assert.True(File.Exists(Path.Combine(_dir, "S1.ARR")));
+			Assert.Contains("STEP=Running Expression Analysis", _status);
+			Assert.Contains("STEP=Running Expression Analysis", File.ReadAllText(Path.Combine(_dir, "out", "analysis.log")));
+			Assert.False(File.Exists(Path.Combine(_dir, "out", "limma-output.h5")));
+		}
+
+		[Fact]
+		public void GeneLevelAnalysisOfCelFilesRunsTheSummariserFirst()
+		{
+			string tacx = Path.Combine(_dir, "cel.tacx");
+			using (var analysis = NewAnalysis(AnalysisType.GeneExp, true, tacx, CancellationToken.None))
+				analysis.RunAnalysis();
+
+			Assert.True(File.Exists(Path.Combine(_dir, "out", "apt_output", "cc-chp", "S1.rma-gene-full.chp")));
+			using (var result = new TACResult(tacx))
+			{
+				var tc = result.TableManager.GetTableAccessor("tc_table");
+				var contrast = result.ContrastMatrix.Contrasts.Single(c => c.ContrastType == ContrastType.Normal && c.Groups[0].Contains(0));
+				var ids = tc.GetColumn<string>(new ColumnIdentifier("TranscriptClusterID"));
+				int first = Enumerable.Range(0, 4).Single(r => ids.GetValue(r) == TCs[0]);
+				Assert.Equal(4f, tc.GetColumn<float>(new ColumnIdentifier("fold_change", contrast.ContrastIndex)).GetValue(first), 2);
+				Assert.True(result.PartExists("cel_files.txt") && result.PartExists("summarize_method.xml"));
+			}
+		}
+
+		[Fact]
+		public void ProbesetSummarizeWritesChpFilesPerNormalizationGroup()
+		{
+			string tacx = Path.Combine(_dir, "summarize.tacx");
+			using (var analysis = NewAnalysis(AnalysisType.ProbesetSummarize, true, tacx, CancellationToken.None, "112122"))
+				analysis.RunAnalysis();
+
+			Assert.True(File.Exists(Path.Combine(_dir, "out", "apt_output_1", "cc-chp", "S1.rma-gene-full.chp")));
+			Assert.True(File.Exists(Path.Combine(_dir, "out", "apt_output_2", "cc-chp", "S3.rma-gene-full.chp")));
+			using (var result = new TACResult(tacx))
+			{
+				Assert.Equal(AnalysisType.ProbesetSummarize, result.AnalysisType);
+				Assert.Equal(6, result.TableManager.GetTableAccessor("sample_table").RowCount);
+			}
+		}
+
+		[Fact]
+		public void CancellingKillsTheChildAndAFailureIsLogged()
+		{
+			var cancel = new CancellationTokenSource();
+			Action<string> status = msg => { if (msg == "STEP=Running Expression Analysis") cancel.Cancel(); };
+			using (var analysis = NewAnalysis(AnalysisType.GeneExp, false, Path.Combine(_dir, "cancel.tacx"), cancel.Token, status: status))
+			{
+				Assert.Throws<OperationCanceledException>(() => analysis.RunAnalysis());
+				Assert.True(analysis.Failed);
+			}
+			Assert.False(File.Exists(Path.Combine(_dir, "out", "input_blob.bin")));
+
+			// a library file that is missing makes the summariser fail; its message reaches analysis.log
+			File.Delete(Path.Combine(ConfigService.Instance.LibraryPath, "TestArray.r1.pgf"));
+			using (var analysis = NewAnalysis(AnalysisType.ProbesetSummarize, true, Path.Combine(_dir, "failed.tacx"), CancellationToken.None))
+			{
+				Assert.Contains("ExitCode=1", Assert.Throws<Exception>(() => analysis.RunAnalysis()).Message);
+				Assert.True(analysis.Failed);
+			}
+			Assert.Contains("TestArray.r1.pgf", File.ReadAllText(Path.Combine(_dir, "out", "analysis.log")));
+		}
+	}
+}
