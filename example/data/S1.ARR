@@ -1,0 +1,26 @@
+AFFX-ARRAYSET-TEXT	1
+PROPERTY	GUID	47ee241a-2a5d-490d-8749-60c1d16ca2e6
+PROPERTY	CreatedBy	root
+PROPERTY	CreatedDateTime	12/10/2026 13:23:19
+PROPERTY	CreatedStep	Other
+PROPERTY	FilePath	/work/main/example/data/S1.ARR
+ARRAY
+PROPERTY	GUID	array-0
+PROPERTY	ArrayName	S1
+PROPERTY	AffyBarcode	
+PROPERTY	LibraryPackageName	Unknown
+PROPERTY	CreatedBy	root
+PROPERTY	CreatedDateTime	12/10/2026 13:23:19
+PROPERTY	CreatedStep	Other
+PROPERTY	PATAssignmentMethod	None
+PROPERTY	MasterFileGUID	TestArray_MASTER
+PROPERTY	MasterFileName	TestArray.MASTER
+PROPERTY	MediaFileGUID	TestArray_MEDIA
+PROPERTY	MediaFileName	TestArray.MEDIA
+PROPERTY	MediaType	Cartridge
+PROPERTY	MediaRow	-1
+PROPERTY	MediaCol	-1
+ATTRIBUTE	SCAN	True
+END-ARRAY
+USER-ATTRIBUTE	String	Group
+VALUE	A

@@ -1,0 +1,26 @@
+AFFX-ARRAYSET-TEXT	1
+PROPERTY	GUID	1751e4cb-f094-4f12-9730-5e7b0dc7870a
+PROPERTY	CreatedBy	root
+PROPERTY	CreatedDateTime	12/10/2026 13:23:20
+PROPERTY	CreatedStep	Other
+PROPERTY	FilePath	/work/main/example/data/S3.ARR
+ARRAY
+PROPERTY	GUID	array-2
+PROPERTY	ArrayName	S3
+PROPERTY	AffyBarcode	
+PROPERTY	LibraryPackageName	Unknown
+PROPERTY	CreatedBy	root
+PROPERTY	CreatedDateTime	12/10/2026 13:23:20
+PROPERTY	CreatedStep	Other
+PROPERTY	PATAssignmentMethod	None
+PROPERTY	MasterFileGUID	TestArray_MASTER
+PROPERTY	MasterFileName	TestArray.MASTER
+PROPERTY	MediaFileGUID	TestArray_MEDIA
+PROPERTY	MediaFileName	TestArray.MEDIA
+PROPERTY	MediaType	Cartridge
+PROPERTY	MediaRow	-1
+PROPERTY	MediaCol	-1
+ATTRIBUTE	SCAN	True
+END-ARRAY
+USER-ATTRIBUTE	String	Group
+VALUE	A

@@ -1,0 +1,26 @@
+AFFX-ARRAYSET-TEXT	1
+PROPERTY	GUID	585608c0-b34a-4e7d-b99e-6b0be623b100
+PROPERTY	CreatedBy	root
+PROPERTY	CreatedDateTime	12/10/2026 13:23:20
+PROPERTY	CreatedStep	Other
+PROPERTY	FilePath	/work/main/example/data/S4.ARR
+ARRAY
+PROPERTY	GUID	array-3
+PROPERTY	ArrayName	S4
+PROPERTY	AffyBarcode	
+PROPERTY	LibraryPackageName	Unknown
+PROPERTY	CreatedBy	root
+PROPERTY	CreatedDateTime	12/10/2026 13:23:20
+PROPERTY	CreatedStep	Other
+PROPERTY	PATAssignmentMethod	None
+PROPERTY	MasterFileGUID	TestArray_MASTER
+PROPERTY	MasterFileName	TestArray.MASTER
+PROPERTY	MediaFileGUID	TestArray_MEDIA
+PROPERTY	MediaFileName	TestArray.MEDIA
+PROPERTY	MediaType	Cartridge
+PROPERTY	MediaRow	-1
+PROPERTY	MediaCol	-1
+ATTRIBUTE	SCAN	True
+END-ARRAY
+USER-ATTRIBUTE	String	Group
+VALUE	B

@@ -1,0 +1,26 @@
+AFFX-ARRAYSET-TEXT	1
+PROPERTY	GUID	fda36077-f5d2-4949-b1ca-8577c2ca87fc
+PROPERTY	CreatedBy	root
+PROPERTY	CreatedDateTime	12/10/2026 13:23:20
+PROPERTY	CreatedStep	Other
+PROPERTY	FilePath	/work/main/example/data/S5.ARR
+ARRAY
+PROPERTY	GUID	array-4
+PROPERTY	ArrayName	S5
+PROPERTY	AffyBarcode	
+PROPERTY	LibraryPackageName	Unknown
+PROPERTY	CreatedBy	root
+PROPERTY	CreatedDateTime	12/10/2026 13:23:20
+PROPERTY	CreatedStep	Other
+PROPERTY	PATAssignmentMethod	None
+PROPERTY	MasterFileGUID	TestArray_MASTER
+PROPERTY	MasterFileName	TestArray.MASTER
+PROPERTY	MediaFileGUID	TestArray_MEDIA
+PROPERTY	MediaFileName	TestArray.MEDIA
+PROPERTY	MediaType	Cartridge
+PROPERTY	MediaRow	-1
+PROPERTY	MediaCol	-1
+ATTRIBUTE	SCAN	True
+END-ARRAY
+USER-ATTRIBUTE	String	Group
+VALUE	B

@@ -1,0 +1,26 @@
+AFFX-ARRAYSET-TEXT	1
+PROPERTY	GUID	8ec10d66-bba7-456d-b302-344276aac439
+PROPERTY	CreatedBy	root
+PROPERTY	CreatedDateTime	12/10/2026 13:23:20
+PROPERTY	CreatedStep	Other
+PROPERTY	FilePath	/work/main/example/data/S6.ARR
+ARRAY
+PROPERTY	GUID	array-5
+PROPERTY	ArrayName	S6
+PROPERTY	AffyBarcode	
+PROPERTY	LibraryPackageName	Unknown
+PROPERTY	CreatedBy	root
+PROPERTY	CreatedDateTime	12/10/2026 13:23:20
+PROPERTY	CreatedStep	Other
+PROPERTY	PATAssignmentMethod	None
+PROPERTY	MasterFileGUID	TestArray_MASTER
+PROPERTY	MasterFileName	TestArray.MASTER
+PROPERTY	MediaFileGUID	TestArray_MEDIA
+PROPERTY	MediaFileName	TestArray.MEDIA
+PROPERTY	MediaType	Cartridge
+PROPERTY	MediaRow	-1
+PROPERTY	MediaCol	-1
+ATTRIBUTE	SCAN	True
+END-ARRAY
+USER-ATTRIBUTE	String	Group
+VALUE	B
