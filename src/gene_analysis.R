@@ -98,97 +98,128 @@ percent_var <- function(E, attributes) {
 	}, 0)
 }
 
-opt <- read_args()
-blob <- read_blob(opt$input_blob)
-E <- blob$signals[seq_len(blob$genes), , drop = FALSE]
-D <- if (is.null(blob$dabg)) NULL else blob$dabg[seq_len(blob$genes), , drop = FALSE]
-if (!is.null(opt$transcript_list)) {
-	keep <- rownames(E) %in% readLines(opt$transcript_list)[-1]
-	E <- E[keep, , drop = FALSE]
-	if (!is.null(D)) D <- D[keep, , drop = FALSE]
-}
-if (nrow(E) == 0) stop("no probesets to analyse")
-
-attributes <- read_attributes(opt$attribute_matrix)
-design <- read_matrix(opt$design_matrix)
-cm <- read_matrix(opt$contrast_matrix)
-method <- if (is.null(opt$method)) "eBayes" else opt$method
-dabgThresh <- as.numeric(opt$dabg_thresh)
-percentThresh <- as.numeric(opt$cond_percent_thresh)
-
-# batch effects and covariates join the model; the contrasts do not weigh them
-X <- design
-for (a in which(attributes$types %in% c("NonqueryFixed", "RealCovariate"))) {
-	x <- attributes$values[, a]
-	extra <- if (attributes$types[a] == "RealCovariate") matrix(as.numeric(x)) else model.matrix(~factor(x))[, -1, drop = FALSE]
-	if (ncol(extra) > 0) X <- cbind(X, extra[, , drop = FALSE])
-}
-X <- X[, qr(X)$pivot[seq_len(qr(X)$rank)], drop = FALSE]
-block <- which(attributes$types == "NonqueryRandom")
-fit <- if (length(block) > 0) {
-	b <- attributes$values[, block[1]]
-	lmFit(E, X, block = b, correlation = duplicateCorrelation(E, X, block = b)$consensus.correlation)
-} else lmFit(E, X)
-C <- matrix(0, ncol(X), ncol(cm), dimnames = list(NULL, colnames(cm)))
-C[match(rownames(cm), colnames(X)), ] <- cm
-C[is.na(C)] <- 0
-# each side of a contrast is a mean of its combinations
-Cn <- apply(C, 2, function(v) ifelse(v > 0, v / sum(v[v > 0]), ifelse(v < 0, v / sum(-v[v < 0]), 0)))
-Cn <- matrix(Cn, nrow(C), dimnames = dimnames(C))
-res <- test_contrasts(fit, Cn, method)
-
-Eout <- if (any(attributes$types == "NonqueryFixed")) {
-	batch <- attributes$values[, attributes$types == "NonqueryFixed", drop = FALSE]
-	removeBatchEffect(E, batch = batch[, 1], batch2 = if (ncol(batch) > 1) batch[, 2] else NULL, design = design)
-} else E
-
-out <- opt$output_file
-unlink(out)
-h5createFile(out)
-for (g in c("general", "sample", colnames(cm))) h5createGroup(out, g)
-h5write(rownames(E), out, "general/gene_names")
-h5write(res$Fp, out, "general/ftest_pval")
-h5write(p.adjust(res$Fp, "BH"), out, "general/ftest_pval_adj")
-for (k in seq_len(ncol(cm))) {
-	h5write(fold_change(res$coef[, k]), out, paste0(colnames(cm)[k], "/fold_change"))
-	h5write(res$p[, k], out, paste0(colnames(cm)[k], "/contrast_pval"))
-	h5write(p.adjust(res$p[, k], "BH"), out, paste0(colnames(cm)[k], "/contrast_pval_adj"))
+read_inputs <- function(opt) {
+	list(attributes = read_attributes(opt$attribute_matrix), design = read_matrix(opt$design_matrix),
+		cm = read_matrix(opt$contrast_matrix), method = if (is.null(opt$method)) "eBayes" else opt$method,
+		dabgThresh = as.numeric(opt$dabg_thresh), percentThresh = as.numeric(opt$cond_percent_thresh))
 }
 
-write_group <- function(w) {
-	suffix <- group_suffix(w)
-	name <- paste0("sample/group_ave_", suffix)
-	if (any(h5ls(out)$name == paste0("group_ave_", suffix))) return()
-	samples <- rowSums(design[, w != 0, drop = FALSE]) > 0
-	h5write(rowMeans(Eout[, samples, drop = FALSE]), out, name)
-	h5write(apply(Eout[, samples, drop = FALSE], 1, sd), out, paste0("sample/group_sdev_", suffix))
-	expressed <- if (is.null(D)) rep(1L, nrow(E)) else as.integer(rowMeans(D[, samples, drop = FALSE] < dabgThresh) >= percentThresh)
-	h5write(expressed, out, paste0("sample/group_expressed_", suffix))
-}
-for (k in seq_len(ncol(cm))) {
-	v <- cm[, k]
-	write_group(ifelse(v > 0, v, 0))
-	write_group(ifelse(v < 0, v, 0))
-}
-
-# factors of more than two levels: a group a level and the F-test among the levels
-for (a in which(attributes$types == "QueryFixed")) {
-	x <- attributes$values[, a]
-	levels <- unique(x)
-	if (length(levels) <= 2) next
-	combos <- sapply(levels, function(l) as.integer(colSums(design[x == l, , drop = FALSE]) > 0))
-	for (l in seq_along(levels)) write_group(combos[, l])
-	L <- matrix(0, ncol(X), length(levels) - 1)
-	means <- apply(combos, 2, function(v) v / sum(v))
-	for (l in 2:length(levels)) L[match(colnames(design), colnames(X)), l - 1] <- means[, l] - means[, 1]
-	L[is.na(L)] <- 0
-	Fp <- test_contrasts(fit, L, method)$Fp
-	h5write(Fp, out, paste0("general/factor_ftest_pval_Attribute_", a - 1))
-	h5write(p.adjust(Fp, "BH"), out, paste0("general/factor_ftest_pval_adj_Attribute_", a - 1))
+# limma fit of the rows of E on the design, with the batch effects and covariates in the model and a random factor as
+# block; tests(L) gives the statistics of contrasts L over the design's combinations (a side of a contrast is a mean).
+fit_model <- function(E, inp) {
+	X <- inp$design
+	a <- inp$attributes
+	for (i in which(a$types %in% c("NonqueryFixed", "RealCovariate"))) {
+		x <- a$values[, i]
+		extra <- if (a$types[i] == "RealCovariate") matrix(as.numeric(x)) else model.matrix(~factor(x))[, -1, drop = FALSE]
+		if (ncol(extra) > 0) X <- cbind(X, extra)
+	}
+	X <- X[, qr(X)$pivot[seq_len(qr(X)$rank)], drop = FALSE]
+	block <- which(a$types == "NonqueryRandom")
+	fit <- if (length(block) > 0) {
+		b <- a$values[, block[1]]
+		lmFit(E, X, block = b, correlation = duplicateCorrelation(E, X, block = b)$consensus.correlation)
+	} else lmFit(E, X)
+	tests <- function(L) {
+		C <- matrix(0, ncol(X), ncol(L), dimnames = list(NULL, colnames(L)))
+		C[match(rownames(L), colnames(X)), ] <- L
+		C[is.na(C)] <- 0
+		C <- matrix(apply(C, 2, function(v) ifelse(v > 0, v / sum(v[v > 0]), ifelse(v < 0, v / sum(-v[v < 0]), 0))), nrow(C))
+		test_contrasts(fit, C, inp$method)
+	}
+	list(tests = tests)
 }
 
-h5write(percent_var(Eout, attributes), out, "sample/percent_var_explained")
-h5write(percent_var(E, attributes), out, "sample/percent_var_explained_raw")
-H5close()
+# Writes one level of results (prefix "" for a gene analysis, "gene_" or "probeset_" for a gene + exon analysis):
+# <prefix>general/<idsName>, ftest_pval(_adj), factor_ftest_pval(_adj)_Attribute_<i>; <prefix><contrast>/fold_change,
+# contrast_pval(_adj); <prefix>sample/group_ave_, group_sdev_, group_expressed_<suffix>, percent_var_explained(_raw).
+# With N (exon signals less their gene's), the p-values test N, and splice_index and group_ave_norm_ come from N.
+# Returns the signals less the batch effects.
+write_level <- function(out, prefix, idsName, E, D, inp, N = NULL) {
+	a <- inp$attributes
+	design <- inp$design
+	cm <- inp$cm
+	res <- fit_model(E, inp)$tests(cm)
+	stats <- if (is.null(N)) res else fit_model(N, inp)$tests(cm)
+	Eout <- if (any(a$types == "NonqueryFixed")) {
+		batch <- a$values[, a$types == "NonqueryFixed", drop = FALSE]
+		removeBatchEffect(E, batch = batch[, 1], batch2 = if (ncol(batch) > 1) batch[, 2] else NULL, design = design)
+	} else E
 
-write_blob(opt$out_cache_file, Eout, geneDabg = D)
+	general <- paste0(prefix, "general/")
+	sample <- paste0(prefix, "sample/")
+	for (g in c(general, sample, paste0(prefix, colnames(cm)))) h5createGroup(out, g)
+	h5write(rownames(E), out, paste0(general, idsName))
+	h5write(stats$Fp, out, paste0(general, "ftest_pval"))
+	h5write(p.adjust(stats$Fp, "BH"), out, paste0(general, "ftest_pval_adj"))
+	for (k in seq_len(ncol(cm))) {
+		group <- paste0(prefix, colnames(cm)[k], "/")
+		h5write(fold_change(res$coef[, k]), out, paste0(group, "fold_change"))
+		h5write(stats$p[, k], out, paste0(group, "contrast_pval"))
+		h5write(p.adjust(stats$p[, k], "BH"), out, paste0(group, "contrast_pval_adj"))
+		if (!is.null(N)) h5write(fold_change(stats$coef[, k]), out, paste0(group, "splice_index"))
+	}
+
+	written <- character()
+	write_group <- function(w) {
+		suffix <- group_suffix(w)
+		if (suffix %in% written) return()
+		written <<- c(written, suffix)
+		samples <- rowSums(design[, w != 0, drop = FALSE]) > 0
+		h5write(rowMeans(Eout[, samples, drop = FALSE]), out, paste0(sample, "group_ave_", suffix))
+		h5write(apply(Eout[, samples, drop = FALSE], 1, sd), out, paste0(sample, "group_sdev_", suffix))
+		expressed <- if (is.null(D)) rep(1L, nrow(E)) else as.integer(rowMeans(D[, samples, drop = FALSE] < inp$dabgThresh) >= inp$percentThresh)
+		h5write(expressed, out, paste0(sample, "group_expressed_", suffix))
+		if (!is.null(N)) h5write(rowMeans(N[, samples, drop = FALSE]), out, paste0(sample, "group_ave_norm_", suffix))
+	}
+	for (k in seq_len(ncol(cm))) {
+		v <- cm[, k]
+		write_group(ifelse(v > 0, v, 0))
+		write_group(ifelse(v < 0, v, 0))
+	}
+
+	# factors of more than two levels: a group a level and the F-test among the levels
+	for (i in which(a$types == "QueryFixed")) {
+		x <- a$values[, i]
+		levels <- unique(x)
+		if (length(levels) <= 2) next
+		combos <- sapply(levels, function(l) as.integer(colSums(design[x == l, , drop = FALSE]) > 0))
+		for (l in seq_along(levels)) write_group(combos[, l])
+		means <- apply(combos, 2, function(v) v / sum(v))
+		L <- matrix(means[, -1] - means[, 1], nrow(means), dimnames = list(colnames(design), NULL))
+		Fp <- (if (is.null(N)) fit_model(E, inp) else fit_model(N, inp))$tests(L)$Fp
+		h5write(Fp, out, paste0(general, "factor_ftest_pval_Attribute_", i - 1))
+		h5write(p.adjust(Fp, "BH"), out, paste0(general, "factor_ftest_pval_adj_Attribute_", i - 1))
+	}
+
+	h5write(percent_var(Eout, a), out, paste0(sample, "percent_var_explained"))
+	h5write(percent_var(E, a), out, paste0(sample, "percent_var_explained_raw"))
+	Eout
+}
+
+# the signals and DABG p-values of the blob's rows that pass keep
+select_rows <- function(blob, keep) {
+	list(E = blob$signals[keep, , drop = FALSE], D = if (is.null(blob$dabg)) NULL else blob$dabg[keep, , drop = FALSE])
+}
+
+new_h5 <- function(path) {
+	unlink(path)
+	h5createFile(path)
+	path
+}
+
+main <- function() {
+	opt <- read_args()
+	blob <- read_blob(opt$input_blob)
+	keep <- seq_len(nrow(blob$signals)) <= blob$genes
+	if (!is.null(opt$transcript_list)) keep <- keep & rownames(blob$signals) %in% readLines(opt$transcript_list)[-1]
+	if (!any(keep)) stop("no probesets to analyse")
+	genes <- select_rows(blob, keep)
+	out <- new_h5(opt$output_file)
+	Eout <- write_level(out, "", "gene_names", genes$E, genes$D, read_inputs(opt))
+	H5close()
+	write_blob(opt$out_cache_file, Eout, geneDabg = genes$D)
+}
+
+# run when started as a script; fine_clustering.R and exon_analysis.R only take the functions above
+if (sys.nframe() == 0L) main()
