@@ -203,7 +203,7 @@ namespace TACLibrary.Analysis
                 int? intValue = null;
                 if (nameParts.Length >= 2)
                 {
-                    intValue = Utils.ParseInt_EN(nameParts[nameParts.Length - 1]);
+                    intValue = Utils.ParseInt_EN(nameParts[nameParts.Length - 1].TrimStart('-'));
                 }
                 erccsWithIntegerNames.Add(new Tuple<int, Table.ColumnInfo>(intValue.HasValue ? intValue.Value : -1, col));
             }
