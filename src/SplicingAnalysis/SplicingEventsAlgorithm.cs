@@ -111,7 +111,7 @@ namespace TACLibrary.SplicingAnalysis
                 foreach (var pairIndex in pair)
                 {
                     string eachID;
-                    if (!pjIDCol.TryGetValue(pairIndex, out eachID)) throw new Exception(string.Format("Unable to get ID for row {0} in the table {1}.", tcIndex, pjTable.TableName));
+                    if (!pjIDCol.TryGetValue(pairIndex, out eachID)) throw new Exception(string.Format("Unable to get ID for row {0} in the table {1}.", pairIndex, pjTable.TableName));
 
                     if (eachID.StartsWith("PSR", StringComparison.OrdinalIgnoreCase))
                     {
