@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -28,6 +27,8 @@ namespace TACLibrary.Tests
 		private static readonly string[] TCs = { "TC01000001.hg.1", "TC01000002.hg.1", "TC01000003.hg.1", "TC01000004.hg.1" };
 
 		private readonly string _dir = TestEnvironment.NewFolder();
+		private string[] _ids = TCs;
+		private float[,] _signals = Signals;
 		private readonly List<string> _status = new List<string>();
 
 		public AnalysisTests()
@@ -71,29 +72,14 @@ namespace TACLibrary.Tests
 		/// </summary>
 		private string WriteSample(int s, bool cel)
 		{
-			string path = Path.Combine(_dir, "S" + (s + 1) + (cel ? ".CEL" : ".rma-gene-full.chp"));
-			var lines = new List<string> { "AFFX-CALVIN-TEXT\t1" };
-			lines.Add(cel ? "HEADER\taffymetrix-calvin-intensity\tcel-" + s : "HEADER\taffymetrix-quantification-detection-analysis\tchp-" + s);
-			lines.Add("PARAM\taffymetrix-array-type\tAscii\tTestArray");
-			lines.Add("PARAM\taffymetrix-array-id\tAscii\tarray-" + s);
-			lines.Add("END-HEADER");
+			string[] parameters = { "affymetrix-array-type|Ascii|TestArray", "affymetrix-array-id|Ascii|array-" + s };
 			if (cel)
 			{
-				lines.AddRange(new[] { "GROUP\tDefault Group", "DATASET\tIntensity", "COLUMN\tIntensity\tFloat", "ROWS\t16" });
-				for (int t = 0; t < TCs.Length; t++)
-					for (int p = 0; p < 3; p++)
-						lines.Add((Math.Pow(2, Signals[t, s]) * (0.9 + 0.1 * p)).ToString("R", CultureInfo.InvariantCulture));
-				lines.AddRange(new[] { "10", "12", "9", "11" });
+				var intensities = Enumerable.Range(0, 3 * TCs.Length).Select(i => (float)(Math.Pow(2, Signals[i / 3, s]) * (0.9 + 0.1 * (i % 3))));
+				return SampleFiles.Cel(Path.Combine(_dir, "S" + (s + 1) + ".CEL"), parameters, intensities.Concat(new float[] { 10, 12, 9, 11 }).ToArray());
 			}
-			else
-			{
-				lines.AddRange(new[] { "GROUP\tQuantificationDetection", "DATASET\tQuantificationDetection", "COLUMN\tProbeSetName\tAscii",
-					"COLUMN\tQuantification\tFloat", "COLUMN\tDetection\tFloat", "ROWS\t" + TCs.Length });
-				for (int t = 0; t < TCs.Length; t++)
-					lines.Add(TCs[t] + "\t" + Signals[t, s].ToString("R", CultureInfo.InvariantCulture) + "\t" + (Signals[t, s] > 4 ? "0.001" : "0.5"));
-			}
-			File.WriteAllLines(path, lines);
-			return path;
+			float[] signals = Enumerable.Range(0, _ids.Length).Select(r => _signals[r, s]).ToArray();
+			return SampleFiles.Chp(Path.Combine(_dir, "S" + (s + 1) + ".rma-gene-full.chp"), null, parameters, _ids, signals, signals.Select(v => v > 4 ? 0.001f : 0.5f).ToArray());
 		}
 
 		private TACAnalysis NewAnalysis(AnalysisType analysisType, bool cel, string tacxPath, CancellationToken token, string normalizationGroups = null, Action<string> status = null)
