@@ -16,7 +16,7 @@ maxClusters <- if (is.null(opt$max_clusters)) 5 else as.integer(opt$max_clusters
 minSize <- if (is.null(opt$min_cluster_size)) 2 else as.integer(opt$min_cluster_size)
 
 n <- ncol(E)
-distances <- 1 - cor(E)
+distances <- as.matrix(dist(t(E)))
 tree <- hclust(as.dist(distances), method = "average")
 silhouette <- function(clusters) {
 	mean(vapply(seq_len(n), function(i) {
@@ -29,6 +29,7 @@ silhouette <- function(clusters) {
 }
 ks <- 2:max(2, min(maxClusters, n - 1))
 scores <- vapply(ks, function(k) silhouette(cutree(tree, k)), 0)
+scores[is.na(scores)] <- -1
 k <- ks[which.max(scores)]
 clusters <- cutree(tree, k)
 sizes <- table(clusters)
@@ -46,5 +47,5 @@ h5write(as.integer(clusters), out, "cluster_ids")
 h5write(t(distances), out, "distance_matrix")
 h5write(t(coords), out, "plot_coord")
 h5write(c("number_of_clusters", "distance", "linkage", "mean_silhouette"), out, "param_names")
-h5write(c(as.character(k), "1 - Pearson correlation", "average", format(max(scores), digits = 4)), out, "param_values")
+h5write(c(as.character(k), "Euclidean", "average", format(max(scores), digits = 4)), out, "param_values")
 H5close()

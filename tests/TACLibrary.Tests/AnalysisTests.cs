@@ -53,6 +53,8 @@ namespace TACLibrary.Tests
     </ProbesetSummarize>
     <Annotations>
       <Annotation fileType=""TranscriptAnnotation"" fileName=""TestArray.r1.transcript.csv"" />
+      <Annotation fileType=""MapFile"" fileName=""TestArray.r1.map"" />
+      <Annotation fileType=""EventFile"" fileName=""TestArray.r1.events.txt"" />
     </Annotations>
   </ArrayConfigVersion>
 </ArrayConfig>");
@@ -64,6 +66,22 @@ namespace TACLibrary.Tests
 				"#%genome-version=hg38",
 				"\"probeset_id\",\"seqname\",\"strand\",\"start\",\"stop\",\"gene_assignment\",\"locus type\"",
 			}.Concat(TCs.Select((tc, i) => string.Format("\"{0}\",\"chr1\",\"+\",\"{1}\",\"{2}\",\"NM_{3} // GENE{3} // gene {3}\",\"Coding\"", tc, 1000 * (i + 1), 1000 * (i + 1) + 500, i + 1))));
+			// TC01000001 has the PSRs 1-3 and the junction 1 that skips PSR 2; TC01000003 has PSR 4
+			File.WriteAllText(Path.Combine(libDir, "TestArray.r1.map"), string.Join("\n",
+				"#%map-file-format-version=1.0",
+				"#%headerTC=transcript_cluster_id\tgenomic position\tstrand",
+				"#%headerEX=exon_id\tgenomic position",
+				"#%headerPSR=psr_id\tgenomic position\tconstitutive\\/alternative\ttype",
+				"#%headerJUC=junction_id\t5'psr_to_3'psr",
+				"#%headerTR=transcript_id\tgenomic position\tpublic identifiers\texons",
+				"TC01000001.hg\t1000_1499\t+", "EX01000001.hg\t1000_1099", "EX01000002.hg\t1200_1299", "EX01000003.hg\t1400_1499",
+				"PSR01000001.hg\t1000_1099\tconstitutive\tpass", "PSR01000002.hg\t1200_1299\talternative\tpass",
+				"PSR01000003.hg\t1400_1499\tconstitutive\tpass", "JUC01000001.hg\tPSR01000001.hg_to_PSR01000003.hg",
+				"TR01000001.hg\t1000_1499\tNM_1\tEX01000001.hg|EX01000002.hg|EX01000003.hg",
+				"TC01000002.hg\t2000_2499\t+", "TC01000003.hg\t3000_3499\t+", "PSR01000004.hg\t3000_3099\tconstitutive\tpass",
+				"TC01000004.hg\t4000_4499\t+") + "\n");
+			File.WriteAllText(Path.Combine(libDir, "TestArray.r1.events.txt"),
+				"event_id\ttranscript_cluster_id\tevent_type\tpath_1\tpath_2\nEV01\tTC01000001.hg\tCassette Exon\tPSR01000002.hg\tJUC01000001.hg\n");
 			return libDir;
 		}
 
@@ -82,7 +100,7 @@ namespace TACLibrary.Tests
 			return SampleFiles.Chp(Path.Combine(_dir, "S" + (s + 1) + ".rma-gene-full.chp"), null, parameters, _ids, signals, signals.Select(v => v > 4 ? 0.001f : 0.5f).ToArray());
 		}
 
-		private TACAnalysis NewAnalysis(AnalysisType analysisType, bool cel, string tacxPath, CancellationToken token, string normalizationGroups = null, Action<string> status = null)
+		private TACAnalysis NewAnalysis(AnalysisType analysisType, bool cel, string tacxPath, CancellationToken token, string normalizationGroups = null, Action<string> status = null, string option = null, string geneList = null)
 		{
 			var table = new TACAttributeTable(6);
 			var group = new TACAttributeColumn("Group", TACAttributeColumnType.Factor, 6);
@@ -102,6 +120,11 @@ namespace TACLibrary.Tests
 
 			var arrayConfig = ConfigService.Instance.GetArrayConfig("TestArray", true);
 			var version = arrayConfig.Versions[0];
+			if (option != null)
+				arrayConfig.AlgorithmSetting.Parameters["eventAlgorithmMethod"].CurrentValue = option;
+			if (geneList != null)
+				arrayConfig.AlgorithmSetting.Parameters["EGAGeneList"] = new TACAlgorithmParameter { Key = "EGAGeneList", Category = "EGA", CurrentValue = geneList };
+			arrayConfig.AlgorithmSetting.UpdateCurrentValues();
 			var factors = new[] { group };
 			var levels = new FactorLevelPairDictionary();
 			var design = DesignMatrixHelper.GenerateDesignMatrix(table, factors, levels);
@@ -199,6 +222,79 @@ namespace TACLibrary.Tests
 				Assert.True(analysis.Failed);
 			}
 			Assert.Contains("TestArray.r1.pgf", File.ReadAllText(Path.Combine(_dir, "out", "analysis.log")));
+		}
+
+		[Fact]
+		public void GeneExonAnalysisFillsPjTableWithSplicingAndEvents()
+		{
+			// gene rows, then the probesets: PSR 2 is skipped in group B (3 below its gene), where the junction that skips it
+			// is used (3 below its gene in group A)
+			_ids = TCs.Concat(new[] { "PSR01000001.hg.1", "PSR01000002.hg.1", "PSR01000003.hg.1", "JUC01000001.hg.1", "PSR01000004.hg.1" }).ToArray();
+			_signals = new float[9, 6];
+			for (int s = 0; s < 6; s++)
+			{
+				for (int t = 0; t < 4; t++)
+					_signals[t, s] = Signals[t, s];
+				float[] offsets = { 0.1f, s < 3 ? 0f : -3f, -0.1f, s < 3 ? -3f : 0f, 0.05f };
+				for (int p = 0; p < 5; p++)
+					_signals[4 + p, s] = Signals[p == 4 ? 2 : 0, s] + offsets[p] + 0.02f * ((s * 7 + p) % 3);
+			}
+			var keys = new Dictionary<string, string>
+			{
+				{ "EventPointer", "event_type_as" }, { "EventEstimation", "event_estimation_type_as" }, { "Both", "event_combined_type_as" },
+			};
+			foreach (var option in keys)
+			{
+				string tacx = Path.Combine(_dir, option.Key + ".tacx");
+				using (var analysis = NewAnalysis(AnalysisType.GeneExonExp, false, tacx, CancellationToken.None, option: option.Key))
+					analysis.RunAnalysis();
+				using (var result = new TACResult(tacx))
+				{
+					var pj = result.TableManager.GetTableAccessor("pj_table");
+					Assert.Equal(5, pj.RowCount);
+					Assert.Equal(4, result.TableManager.GetTableAccessor("tc_table").RowCount);
+					var contrast = result.ContrastMatrix.Contrasts.Single(c => c.ContrastType == ContrastType.Normal && c.Groups[0].Contains(0));
+					var ids = pj.GetColumn<string>(new ColumnIdentifier("PSRJunctionID"));
+					int skipped = Enumerable.Range(0, 5).Single(r => ids.GetValue(r) == "PSR01000002.hg.1");
+					Assert.Equal(8f, pj.GetColumn<float>(new ColumnIdentifier("splice_index_as", contrast.ContrastIndex)).GetValue(skipped), 0);
+					Assert.Equal(0, pj.GetColumn<int>(new ColumnIdentifier("probeset_index_as")).GetValue(skipped));
+					Assert.NotNull(pj.TryGetColumn<string>(new ColumnIdentifier(option.Value, contrast.ContrastIndex)));
+					if (option.Key == "EventPointer")
+						Assert.Equal("Cassette Exon", pj.GetColumn<string>(new ColumnIdentifier("event_type_as", contrast.ContrastIndex)).GetValue(skipped));
+					Assert.Equal(5, result.SampleReader.ExonProbesetCount);
+				}
+			}
+
+			// an exon analysis needs the library's map file
+			File.Delete(Path.Combine(ConfigService.Instance.LibraryPath, "TestArray.r1.map"));
+			using (var analysis = NewAnalysis(AnalysisType.GeneExonExp, false, Path.Combine(_dir, "nomap.tacx"), CancellationToken.None))
+				Assert.Contains("TestArray.r1.map", Assert.Throws<FileNotFoundException>(() => analysis.RunAnalysis()).Message);
+		}
+
+		[Fact]
+		public void ExploratoryGroupingAddsAClusterColumn()
+		{
+			string tacx = Path.Combine(_dir, "ega.tacx");
+			string geneList = Path.Combine(_dir, "list.gene_list.txt");
+			using (var stream = File.Create(geneList))
+				new GeneList.TACGeneListFile(new GeneList.TACGeneListInfo { ArrayType = "TestArray" }, new[] { TCs[0], TCs[2] }, new[] { "GENE1", "GENE3" }).WriteTo(stream);
+			using (var analysis = NewAnalysis(AnalysisType.GeneEGA, false, tacx, CancellationToken.None, geneList: geneList))
+				analysis.RunAnalysis();
+			using (var result = new TACResult(tacx))
+			{
+				var table = TACAttributeTable.Deserialize(result.GetStreamByName("attribute_table.xml"));
+				var clusters = table.ColumnDict["Cluster_1"];
+				Assert.Equal(TACAttributeColumnType.Factor, clusters.ColumnType);
+				Assert.Equal(new[] { "C1", "C1", "C1", "C2", "C2", "C2" }, clusters.Values);
+				Assert.Equal(6, new StreamReader(result.GetStreamByName("cluster_distance_matrix.txt")).ReadToEnd().Trim().Split('\n').Length);
+				Assert.True(result.PartExists("cluster_coord.txt") && result.PartExists("ega_parameters.txt"));
+			}
+
+			// a gene list of another array type goes through its symbols, which must be in the annotation
+			using (var stream = File.Create(geneList))
+				new GeneList.TACGeneListFile(new GeneList.TACGeneListInfo { ArrayType = "OtherArray" }, null, new[] { "NOSUCHGENE" }).WriteTo(stream);
+			using (var analysis = NewAnalysis(AnalysisType.GeneEGA, false, Path.Combine(_dir, "ega2.tacx"), CancellationToken.None, geneList: geneList))
+				Assert.Contains("No associating probesets", Assert.Throws<Exception>(() => analysis.RunAnalysis()).Message);
 		}
 	}
 }
