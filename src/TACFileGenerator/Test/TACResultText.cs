@@ -117,7 +117,7 @@ namespace TACLibrary.Analysis.Test
 				binWriter.Flush();
 				
 				long position = binWriter.BaseStream.Position;
-				binWriter.Write(0);
+				binWriter.Write(0L);
 				
 				foreach (string sampleName in samples)
 					binWriter.Write(sampleName);
@@ -132,7 +132,7 @@ namespace TACLibrary.Analysis.Test
 				
 				binWriter.Flush();
 				binWriter.Seek((int)position, SeekOrigin.Begin);
-				binWriter.Write((int)namePosition);
+				binWriter.Write(namePosition);
 			}
 			
 			tacResult.Save();
