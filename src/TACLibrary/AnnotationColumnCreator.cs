@@ -559,7 +559,7 @@ namespace TACLibrary
 
                             if (IsNonEmpty(geneSymbol))
                             {
-                                foreach (string sym in geneSymbol.Split(ENTRIES_SEPARATOR, StringSplitOptions.RemoveEmptyEntries))
+                                foreach (string sym in geneSymbol.Split(ENTRIES_SEPARATOR, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()))
                                 {
                                     if (IsNonEmpty(sym))
                                     {
