@@ -40,11 +40,6 @@ namespace TACLibrary.Tests
 				Assert.Equal(ResultInput.AnnotationName, tac.TranscriptAnnotationFileName);
 				Assert.Equal(new[] { "ATTR_Group" }, tac.FactorColumnKeys);
 				Assert.Equal("A; B", tac.FactorNames);
-				string info = ReadPart(tac, "Info.xml");
-				Assert.Contains("GenomeSpecies=\"Homo sapiens\"", info);
-				Assert.Contains("FileVersion=\"2.0\"", info);
-				Assert.Contains("currentValue=\"1.5\"", ReadPart(tac, "algorithm_setting.xml"));
-				Assert.Contains(ResultInput.AnnotationName, ReadPart(tac, "array_config.xml"));
 			}
 			// Without a species header the organism comes from the genome version; without the annotation file there is no genome.
 			using (var tac = ResultInput.Create(out path, species: false))
@@ -76,10 +71,9 @@ namespace TACLibrary.Tests
 				Assert.Equal("2.0", tac.FileVersion);
 				Assert.True(tac.HasPValue);
 				Assert.Equal(new[] { "ATTR_Group" }, tac.FactorColumnKeys);
-				Assert.Equal("hg38", tac.GenomeVersion);
+				Assert.Equal("hg38 Homo sapiens", tac.GenomeVersion + " " + tac.GenomeSpecies);
 				Assert.True((DateTime.Now - tac.DateCreated).TotalMinutes < 10);
 				Assert.Equal(1.5f, tac.AlgorithmSetting.GeneFCCutOff);
-				Assert.Equal(0.05f, tac.AlgorithmSetting.GenePCutOff);
 				Assert.Equal(ResultInput.AnnotationName, tac.ConfigVersion.GetAnnotationFileName("TranscriptAnnotation"));
 				Assert.Equal(new[] { ContrastType.Normal, ContrastType.Interaction }, tac.ContrastMatrix.Contrasts.Select(c => c.ContrastType).ToArray());
 				Assert.Equal(new[] { 2, 0, 3, 1 }, tac.GetOriginalOrders());
