@@ -190,8 +190,10 @@ namespace TACLibrary.Tests
 		public void ProbesetSummarizeWritesChpFilesPerNormalizationGroup()
 		{
 			string tacx = Path.Combine(_dir, "summarize.tacx");
+			ConfigService.Instance.SetConfigValue("KeepAllTempFiles", true);
 			using (var analysis = NewAnalysis(AnalysisType.ProbesetSummarize, true, tacx, CancellationToken.None, "112122"))
 				analysis.RunAnalysis();
+			Assert.True(File.Exists(Path.Combine(_dir, "out", "cel_files_1.txt")));
 
 			Assert.True(File.Exists(Path.Combine(_dir, "out", "apt_output_1", "cc-chp", "S1.rma-gene-full.chp")));
 			Assert.True(File.Exists(Path.Combine(_dir, "out", "apt_output_2", "cc-chp", "S3.rma-gene-full.chp")));
