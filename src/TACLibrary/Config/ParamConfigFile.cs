@@ -30,7 +30,7 @@ namespace TACLibrary.Config
 
         private Mutex CreateMutex()
         {
-            return new Mutex(true, MUTEX_NAME);
+            return new Mutex(false, MUTEX_NAME);
         }
 
         public bool GetValue(string key, out string value, string category = null)
@@ -61,7 +61,7 @@ namespace TACLibrary.Config
             }
         }
 
-        private Mutex GetAccessAndLoadDictionary()
+        private IDisposable GetAccessAndLoadDictionary()
         {
             // Wait for mutex ownership first.
             var mut = this.CreateMutex();
@@ -85,7 +85,29 @@ namespace TACLibrary.Config
             }
 
             this.Load();
-            return mut;
+            return new MutexAccess(mut, gotMutex);
+        }
+
+        /// <summary>
+        /// Releases the mutex (when it was got) at the end of the access.
+        /// </summary>
+        private sealed class MutexAccess : IDisposable
+        {
+            private readonly Mutex _mutex;
+            private readonly bool _owned;
+
+            public MutexAccess(Mutex mutex, bool owned)
+            {
+                this._mutex = mutex;
+                this._owned = owned;
+            }
+
+            public void Dispose()
+            {
+                if (this._owned)
+                    this._mutex.ReleaseMutex();
+                this._mutex.Dispose();
+            }
         }
 
         public void SetValue(string key, string value, string category = null)
