@@ -219,6 +219,8 @@ namespace TACLibrary.Config
 						writer.WriteAttributeString("autoScale", plot.AutoScale.Value.ToString(TACLibrary.Utils.EnglishCulture));
 					if (plot.ShowFilteredOnly != null)
 						writer.WriteAttributeString("showFilteredOnly", plot.ShowFilteredOnly.Value.ToString(TACLibrary.Utils.EnglishCulture));
+					if (plot.ShowLegend != null)
+						writer.WriteAttributeString("showLegend", plot.ShowLegend.Value.ToString(TACLibrary.Utils.EnglishCulture));
 
 					writer.WriteEndElement();	// Plot
 				}
