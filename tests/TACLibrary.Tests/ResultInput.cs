@@ -27,10 +27,13 @@ namespace TACLibrary.Tests
 			return path;
 		}
 
-		public static TACArrayConfigVersion ConfigVersion(string annotationName = AnnotationName)
+		/// <summary>
+		/// A version naming the transcript annotation, with the given &lt;Threshold&gt; elements (if any).
+		/// </summary>
+		public static TACArrayConfigVersion ConfigVersion(string annotationName = AnnotationName, string thresholds = "")
 		{
 			return TACArrayConfigVersion.Load(new MemoryStream(Encoding.UTF8.GetBytes("<ArrayConfigVersion version=\"1\"><ProbesetSummarize/><Annotations>" +
-				"<Annotation fileType=\"TranscriptAnnotation\" fileName=\"" + annotationName + "\"/></Annotations></ArrayConfigVersion>")));
+				"<Annotation fileType=\"TranscriptAnnotation\" fileName=\"" + annotationName + "\"/></Annotations><Thresholds>" + thresholds + "</Thresholds></ArrayConfigVersion>")));
 		}
 
 		/// <summary>
