@@ -102,20 +102,13 @@ namespace TACLibrary.Tests
 
 		private TACAnalysis NewAnalysis(AnalysisType analysisType, bool cel, string tacxPath, CancellationToken token, string normalizationGroups = null, Action<string> status = null, string option = null, string geneList = null)
 		{
-			var table = new TACAttributeTable(6);
-			var group = new TACAttributeColumn("Group", TACAttributeColumnType.Factor, 6);
-			table.Columns.Add(group);
-			if (normalizationGroups != null)
-				table.Columns.Add(new TACAttributeColumn("Batch", TACAttributeColumnType.NormalizationGroup, 6));
-			foreach (var column in table.Columns)
-				table.ColumnDict[column.ColumnName] = column;
+			var group = AnalysisTestData.Column("Group", TACAttributeColumnType.Factor, "A", "A", "A", "B", "B", "B");
+			var table = normalizationGroups == null ? AnalysisTestData.AttributeTable(group) : AnalysisTestData.AttributeTable(group,
+				AnalysisTestData.Column("Batch", TACAttributeColumnType.NormalizationGroup, normalizationGroups.Select(c => c.ToString()).ToArray()));
 			for (int s = 0; s < 6; s++)
 			{
-				string file = WriteSample(s, cel);
-				table.Rows[s] = new TACAttributeRow(s, Path.GetFileName(file), file, null, null, null, table.ColumnDict);
-				group.Values[s] = s < 3 ? "A" : "B";
-				if (normalizationGroups != null)
-					table.Columns[1].Values[s] = normalizationGroups.Substring(s, 1);
+				table.Rows[s].FilePath = WriteSample(s, cel);
+				table.Rows[s].FileName = Path.GetFileName(table.Rows[s].FilePath);
 			}
 
 			var arrayConfig = ConfigService.Instance.GetArrayConfig("TestArray", true);

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text;
 using TACLibrary.Analysis;
 using TACLibrary.Config;
@@ -41,19 +42,12 @@ namespace TACLibrary.Tests
 		/// </summary>
 		public static TACAttributeTable Attributes(params string[] groups)
 		{
-			var table = new TACAttributeTable(groups.Length);
-			var group = new TACAttributeColumn("Group", TACAttributeColumnType.Factor, groups.Length);
-			var batch = new TACAttributeColumn("Batch", TACAttributeColumnType.BatchEffect, groups.Length);
-			foreach (var column in new[] { group, batch })
-			{
-				table.Columns.Add(column);
-				table.ColumnDict[column.ColumnName] = column;
-			}
+			var table = AnalysisTestData.AttributeTable(AnalysisTestData.Column("Group", TACAttributeColumnType.Factor, groups),
+				AnalysisTestData.Column("Batch", TACAttributeColumnType.BatchEffect, groups.Select((g, i) => "b" + i % 2).ToArray()));
 			for (int i = 0; i < groups.Length; i++)
 			{
-				table.Rows[i] = new TACAttributeRow(i, "s" + i + ".CEL", "/data/s" + i + ".CEL", "A" + i, "F" + i, null, table.ColumnDict);
-				table.Rows[i][group] = groups[i];
-				table.Rows[i][batch] = "b" + i % 2;
+				table.Rows[i].ArrayID = "A" + i;
+				table.Rows[i].FileID = "F" + i;
 			}
 			return table;
 		}
