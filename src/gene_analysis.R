@@ -139,8 +139,10 @@ write_level <- function(out, prefix, idsName, E, D, inp, N = NULL) {
 	a <- inp$attributes
 	design <- inp$design
 	cm <- inp$cm
-	res <- fit_model(E, inp)$tests(cm)
-	stats <- if (is.null(N)) res else fit_model(N, inp)$tests(cm)
+	model <- fit_model(E, inp)
+	res <- model$tests(cm)
+	testModel <- if (is.null(N)) model else fit_model(N, inp)
+	stats <- if (is.null(N)) res else testModel$tests(cm)
 	Eout <- if (any(a$types == "NonqueryFixed")) {
 		batch <- a$values[, a$types == "NonqueryFixed", drop = FALSE]
 		removeBatchEffect(E, batch = batch[, 1], batch2 = if (ncol(batch) > 1) batch[, 2] else NULL, design = design)
@@ -187,7 +189,7 @@ write_level <- function(out, prefix, idsName, E, D, inp, N = NULL) {
 		for (l in seq_along(levels)) write_group(combos[, l])
 		means <- apply(combos, 2, function(v) v / sum(v))
 		L <- matrix(means[, -1] - means[, 1], nrow(means), dimnames = list(colnames(design), NULL))
-		Fp <- (if (is.null(N)) fit_model(E, inp) else fit_model(N, inp))$tests(L)$Fp
+		Fp <- testModel$tests(L)$Fp
 		h5write(Fp, out, paste0(general, "factor_ftest_pval_Attribute_", i - 1))
 		h5write(p.adjust(Fp, "BH"), out, paste0(general, "factor_ftest_pval_adj_Attribute_", i - 1))
 	}
