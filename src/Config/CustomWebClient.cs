@@ -37,12 +37,21 @@ namespace TACLibrary.Config
 
             var waitHandle = new ManualResetEvent(false);
             string result = null;
+            Exception error = null;
             DownloadStringCompletedEventHandler handler = (sender, e) =>
             {
                 if (!e.Cancelled)
                 {
+                    if (e.Error != null)
+                    {
+                        error = e.Error;
+                    }
+                    else
+                    {
+                        result = e.Result;
+                    }
+
                     completed = true;
-                    result = e.Result;
                     waitHandle.Set();
                 }
             };
@@ -64,6 +73,11 @@ namespace TACLibrary.Config
                 }
 
                 stopWatch.Stop();
+
+                if (error != null)
+                {
+                    throw error;
+                }
 
                 return result;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -33,7 +34,7 @@ namespace TACLibrary.Config
             }
         }
 
-        private readonly Dictionary<string, string> _mappings = new Dictionary<string, string>();
+        private readonly ConcurrentDictionary<string, string> _mappings = new ConcurrentDictionary<string, string>();
         private readonly List<Tuple<Predicate<string>, string>> _wildcards = new List<Tuple<Predicate<string>, string>>();
 
         public OrganismMappings()

@@ -134,6 +134,10 @@ namespace TACLibrary.Config
 
 				writer.WriteStartElement("ArrayConfigVersion");
 				writer.WriteAttributeString("version", Version);
+				if (!string.IsNullOrEmpty(Description))
+					writer.WriteAttributeString("description", Description);
+				if (TimestampUTC != default(DateTime))
+					writer.WriteAttributeString("timestamp", TimestampUTC.ToString("yyyy-MM-ddTHH:mm:ssZ", TACLibrary.Utils.EnglishCulture));
 
 				// Probeset summarize
 				writer.WriteStartElement("ProbesetSummarize");

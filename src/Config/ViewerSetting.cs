@@ -33,6 +33,7 @@ namespace TACLibrary.Config
 			if (value == null)
 			{
 				Remove(key);
+				return;
 			}
 			string oldValue;
 			if (this.Get<string>(key, out oldValue) && oldValue == value)
@@ -258,6 +259,10 @@ namespace TACLibrary.Config
 				else if (type == typeof(int))
 				{
 					writer.WriteAttributeString("Value", ((int)value).ToString(TACLibrary.Utils.EnglishCulture));
+				}
+				else if (type == typeof(long))
+				{
+					writer.WriteAttributeString("Value", ((long)value).ToString(TACLibrary.Utils.EnglishCulture));
 				}
 				else if (type == typeof(Color))
 				{

@@ -223,10 +223,12 @@ namespace TACLibrary.Downloader
             };
 
             Exception downloadError = null;
+            bool downloadCompleted = false;
 
             AsyncCompletedEventHandler downloadFileCompletedHandler = (sender, e) =>
             {
                 downloadError = e.Error;
+                downloadCompleted = true;
             };
 
             webClient.DownloadProgressChanged += progressChangedEventHandler;
@@ -270,10 +272,11 @@ namespace TACLibrary.Downloader
                     string tempFilePath = destFilePath + ".zip";
 
                     downloadError = null;
+                    downloadCompleted = false;
                     previousProgress = -1;
                     webClient.DownloadFileAsync(new Uri(file.path, UriKind.Absolute), tempFilePath);
 
-                    while (webClient.IsBusy)
+                    while (!downloadCompleted)
                     {
                         Thread.Sleep(500);
                     }
@@ -313,7 +316,7 @@ namespace TACLibrary.Downloader
             catch (Exception ex)
             {
                 throw new Exception(
-                    string.Format("An error occurred while downloading from NetAffx: " + ex.Message),
+                    "An error occurred while downloading from NetAffx: " + ex.Message,
                     ex);
             }
             finally

@@ -305,7 +305,7 @@ namespace TACLibrary.SplicingAnalysis
             si = splicingRow.Data.SplicingIndex;
             anova = splicingRow.Data.PValue;
             fdr = splicingRow.Data.AdjPValue;
-            return !float.IsNaN(si) && !float.IsNaN(anova) && !float.IsNaN(fdr);
+            return !float.IsNaN(si) && (!_hasPValue || (!float.IsNaN(anova) && !float.IsNaN(fdr)));
         }
 
 

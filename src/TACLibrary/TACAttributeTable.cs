@@ -217,6 +217,7 @@ namespace TACLibrary
                     value = String.Empty;
 
                 _columns[columnName].Values[RowIndex] = value;
+                _columns[columnName].ClearLevels();
             }
         }
     }
@@ -258,6 +259,14 @@ namespace TACLibrary
             ColumnName = columnName;
             ColumnType = colType;
             Values = new string[rowCount];
+        }
+
+        /// <summary>
+        /// Drops the levels read before, so that a changed value is seen by the next read.
+        /// </summary>
+        internal void ClearLevels()
+        {
+            _levels = null;
         }
     }
 

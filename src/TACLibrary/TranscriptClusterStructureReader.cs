@@ -139,7 +139,7 @@ namespace TACLibrary
                     }
                 }
 
-                if (_tcStrandColumnIndex == -1 || _tcPositionColumnIndex == -1 || _trExonColumnIndex == -1 || _trPositionColumnIndex ==-1 || _trPublicIDColumnIndex == -1 || _exPositionColumnIndex == -1 || _jucPSRColumnIndex == -1 || _psrPositionColumnIndex == -1 || _psrConsitutiveAlternativeColumnIndex == -1)
+                if (_tcStrandColumnIndex == -1 || _tcPositionColumnIndex == -1 || _trExonColumnIndex == -1 || _trPositionColumnIndex ==-1 || _trPublicIDColumnIndex == -1 || _exPositionColumnIndex == -1 || _jucPSRColumnIndex == -1 || _psrPositionColumnIndex == -1 || _psrConsitutiveAlternativeColumnIndex == -1 || _psrTypeColumnIndex == -1)
                 {
                     throw new Exception(String.Format("Invalid Map File Format: {0}", mapFilePath));
                 }
@@ -166,7 +166,7 @@ namespace TACLibrary
 
             while (true)
             {
-                if (_nextLine.StartsWith(tcID))
+                if (_nextLine.StartsWith(tcID + "\t"))
                 {
                     MoveNext();
                     return true;

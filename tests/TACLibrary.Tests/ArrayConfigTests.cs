@@ -88,7 +88,7 @@ namespace TACLibrary.Tests
 		private static string Describe(TACArrayConfigVersion v)
 		{
 			var filter = v.ProbesetFilter.Configs[0];
-			return string.Join("|", new[] { v.Version, filter.AnnotationType + filter.Inverse + filter.Filter.FilterString + filter.Filter.IsCombined }
+			return string.Join("|", new[] { v.Version, v.Description, v.TimestampUTC.ToString("s"), filter.AnnotationType + filter.Inverse + filter.Filter.FilterString + filter.Filter.IsCombined }
 				.Concat(filter.Filter.Children.Select(f => f.ColumnName + f.FilterString + f.Inverse))
 				.Concat(v.ProbesetSummarize.MethodGroups.Select(g => g.ExeName + g.TopLevelParameters.Count))
 				.Concat(v.ProbesetSummarize.Methods.SelectMany(m => new[] { m.Name, m.ChpFileSuffix, m.ExeName }.Concat(m.Parameters.Values.Select(p => p.Name + p.Value + p.Type + p.TopLevel))))

@@ -60,6 +60,8 @@ namespace TACLibrary.Tests
 					}
 				}
 
+				Assert.Equal(Enumerable.Range(0, 12).Select(i => i + 0.5f), reader.ReadDataset_Float("sample", "matrix"));
+				Assert.Equal(Enumerable.Range(0, 6), reader.ReadDataset_Int("sample", "int_matrix"));
 				var matrix = reader.ReadDataset_Float_2D("sample", "matrix");
 				Assert.Equal(new[] { 4, 3 }, new[] { matrix.GetLength(0), matrix.GetLength(1) });
 				Assert.Equal(0.5f, matrix[0, 0]);

@@ -148,6 +148,9 @@ namespace TACLibrary.Tests
 				Assert.IsType<CustomWebClient>(client);
 				Assert.Equal(2, LibraryInfoJSON.Parse(client.DownloadString(url)).Length);
 				Assert.Equal(2, LibraryInfoJSON.Parse(CustomWebClient.DownloadString(client, new Uri(url), 5000)).Length);
+				// a file the server lacks: its answer, not a time-out
+				var missing = Assert.Throws<WebException>(() => CustomWebClient.DownloadString(client, new Uri(_server.BaseUrl + "files/nope.zip"), 5000));
+				Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)missing.Response).StatusCode);
 			}
 
 			// a server that takes the connection and never answers

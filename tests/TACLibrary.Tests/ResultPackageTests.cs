@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Media;
 using TACLibrary.Analysis;
@@ -189,6 +190,12 @@ namespace TACLibrary.Tests
 				s.GetSubConfig("plot").Remove("color");
 				Assert.True(s.Modified);
 			}
+
+			// a long setting read from a file is written back
+			var longSetting = ViewerSetting.LoadFromStream(new MemoryStream(Encoding.UTF8.GetBytes("<Config><Settings><Setting Key='big' Type='System.Int64' Value='5000000000'/></Settings></Config>")));
+			var saved = new MemoryStream();
+			longSetting.SaveToStream(saved);
+			Assert.Equal(5000000000L, ViewerSetting.LoadFromStream(new MemoryStream(saved.ToArray())).Get("big", 0L));
 		}
 
 		[Fact]

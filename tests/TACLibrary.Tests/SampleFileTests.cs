@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using TACLibrary.ARR;
 using TACLibrary.Analysis;
 using TACLibrary.Calvin;
@@ -75,7 +76,7 @@ namespace TACLibrary.Tests
 					"affymetrix-chipsummary-pm_count|Int32|7", "affymetrix-chipsummary-|Float|1", "probe-boxplotstats-0-Init-median|Float|64",
 					"probe-boxplotstats-0-Init-max|Float|256", "probe-boxplotstats-0-Init|Float|2" }, null, Ids, new[] { 1f, 2f, 3f }),
 				SampleFiles.Chp(PathOf("s2.rma-gene.chp"), new[] { "affymetrix-chipsummary-all_probeset_mean|Float|7.5",
-					"affymetrix-chipsummary-pm_count|Int32|8", "probe-boxplotstats-0-Init-median|Float|32" }, null, Ids, new[] { 4f, 6f, 5f }),
+					"affymetrix-chipsummary-pm_count|UInt16|8", "probe-boxplotstats-0-Init-median|Float|32" }, null, Ids, new[] { 4f, 6f, 5f }),
 			};
 			var attributes = new TACAttributeTable(2);
 			var group = new TACAttributeColumn("Group", TACAttributeColumnType.Factor, 2);
@@ -190,6 +191,14 @@ namespace TACLibrary.Tests
 
 			Assert.Equal("dabg mismatch", Assert.Throws<Exception>(() => BlobWriter.Verify(blob, chps)).Message);
 
+			// one sample without p-values: the blob holds none, and it is verified on its signals
+			chps[1] = SampleFiles.Chp(PathOf("s2.chp"), null, null, Ids, new[] { 4f, 5f, 6f });
+			using (var writer = new BlobWriter(chps, blob, CancellationToken.None, _ => { }))
+			{
+				writer.Write();
+			}
+			BlobWriter.Verify(blob, chps);
+
 			// samples with different probesets cannot share a blob
 			chps[1] = SampleFiles.Chp(PathOf("s2.chp"), null, null, new[] { "TC1", "TC2" }, new[] { 4f, 5f }, new[] { 0.04f, 0.05f });
 			using (var writer = new BlobWriter(chps, PathOf("bad_blob.bin"), CancellationToken.None, _ => { }))
@@ -249,6 +258,11 @@ namespace TACLibrary.Tests
 			// a cell missing: the conversion fails and the file is left as it was
 			Assert.False(CalvinHelper.ConvertGCOSCELFile(bad));
 			Assert.Equal(Gcos, File.ReadAllText(bad));
+			// an error message longer than a pipe holds (it quotes the bad value): the converter still ends at once
+			File.WriteAllText(bad, Gcos.Replace("Cols=2", "Cols=" + new string('x', 100000)));
+			var conversion = Task.Run(() => CalvinHelper.ConvertGCOSCELFile(bad));
+			Assert.True(conversion.Wait(60000));
+			Assert.False(conversion.Result);
 			Assert.Equal(new[] { bad, cel }, Directory.GetFiles(_dir).OrderBy(f => f));
 		}
 	}

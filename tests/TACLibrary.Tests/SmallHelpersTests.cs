@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using TACLibrary.Analysis;
 using TACLibrary.Config;
 using Xunit;
@@ -20,6 +21,11 @@ namespace TACLibrary.Tests
 			Assert.Equal("Mus_musculus", mappings.GetOrganismName("grcm39", true));
 			Assert.Null(mappings.GetOrganismName("xenTro9"));
 			Assert.Null(mappings.GetOrganismName(""));
+
+			// many threads at once, each version first matched through a wildcard
+			var names = new string[200000];
+			Parallel.For(0, names.Length, i => names[i] = mappings.GetOrganismName("GRCh" + i % 50000));
+			Assert.All(names, n => Assert.Equal("Homo sapiens", n));
 		}
 
 		[Fact]

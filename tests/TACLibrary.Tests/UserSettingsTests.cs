@@ -52,6 +52,22 @@ namespace TACLibrary.Tests
 			Assert.Equal("from another thread", _config.GetConfigValue(key + "T", cat));
 			Assert.Equal(before, timeouts());
 
+			// a thread that ended holding the lock: the next access takes it over and gives it back
+			var holder = new Thread(() => new Mutex(false, "TAC_PARAM_CONFIG_FILE_MUTEX").WaitOne());
+			holder.Start();
+			holder.Join();
+			_config.SetConfigValue(key + "A", "after an abandoned lock", cat);
+			writer = new Thread(() => _config.SetConfigValue(key + "T", "again", cat));
+			writer.Start();
+			writer.Join();
+			Assert.Equal(before, timeouts());
+
+			// a file found half written: the settings read before are kept by the next save
+			string whole = File.ReadAllText(file);
+			File.WriteAllText(file, whole.Substring(0, whole.Length / 2));
+			_config.SetConfigValue(key + "H", "after a half-written file", cat);
+			Assert.Equal("plain", _config.GetConfigValue(key));
+
 			// null removes the key of its category only
 			_config.SetConfigValue(key, null, cat);
 			Assert.False(_config.TryGetConfigValue(key, out value, cat));

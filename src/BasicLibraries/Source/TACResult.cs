@@ -436,7 +436,7 @@ namespace TACLibrary
 
         public void AddFile(string filePath, string partName, CompressionOption compression = CompressionOption.NotCompressed)
         {
-            using (Stream destinationStream = GetNewDestinationStream(partName, FileMode.Create, FileAccess.ReadWrite, CompressionOption.NotCompressed))
+            using (Stream destinationStream = GetNewDestinationStream(partName, FileMode.Create, FileAccess.ReadWrite, compression))
             {
                 using (Stream sourceStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {

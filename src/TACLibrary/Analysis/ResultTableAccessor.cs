@@ -383,7 +383,7 @@ namespace TACLibrary.Table
                     case TableValueType.Bool:
                         return new NullableTableColumn<bool>(colInfo, _tableInfo, _tacResult, BoolTableValueAccessor.Instance);
                     case TableValueType.Int:
-                        return new NullableTableColumn<int>(colInfo, _tableInfo, _tacResult, IntTableValueAccessor.Instance);
+                        return new NullableTableColumn<int>(colInfo, _tableInfo, _tacResult, intAccessor);
                     case TableValueType.Long:
                         return new NullableTableColumn<long>(colInfo, _tableInfo, _tacResult, LongTableValueAccessor.Instance);
                     default:

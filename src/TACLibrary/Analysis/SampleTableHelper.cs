@@ -92,9 +92,10 @@ namespace TACLibrary.Analysis
                                 switch (newChipSummaryColumn.ValueType)
                                 {
                                     case Table.TableValueType.Int:
-                                        if (calvinParam.ValueObject != null && calvinParam.ValueObject is Int32)
+                                        var intValue = calvinParam.ValueObject;
+                                        if (intValue is Int32 || intValue is Int16 || intValue is UInt16 || (intValue is UInt32 && (UInt32)intValue <= Int32.MaxValue))
                                         {
-                                            ((Table.ITableColumn<Int32>)newChipSummaryColumn).SetValue(iFile, (Int32)calvinParam.ValueObject);
+                                            ((Table.ITableColumn<Int32>)newChipSummaryColumn).SetValue(iFile, Convert.ToInt32(intValue));
                                         }
                                         break;
                                     case Table.TableValueType.Float:

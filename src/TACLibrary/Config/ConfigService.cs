@@ -234,7 +234,7 @@ namespace TACLibrary.Config
         /// <returns></returns>
         public String GetNewTempFilePath()
         {
-            String tempfiledir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), @"TAC\Temp\");
+            String tempfiledir = this.TempDirectory;
             String filename = Guid.NewGuid().ToString() + ".temp";
             if (!Directory.Exists(tempfiledir))
                 Directory.CreateDirectory(tempfiledir);

@@ -47,29 +47,38 @@ namespace TACLibrary.Config
 
         public static byte[] MakeMD5(byte[] original)
         {
-            MD5CryptoServiceProvider hashmd5 = new MD5CryptoServiceProvider();
-            return (hashmd5.ComputeHash(original));
+            using (MD5CryptoServiceProvider hashmd5 = new MD5CryptoServiceProvider())
+            {
+                return (hashmd5.ComputeHash(original));
+            }
         }
 
         public static byte[] Encrypt(byte[] original, byte[] key)
         {
-            TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider();
-            tdes.Key = Encryption.MakeMD5(key);
-            tdes.Mode = CipherMode.ECB;
+            using (TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider())
+            {
+                tdes.Key = Encryption.MakeMD5(key);
+                tdes.Mode = CipherMode.ECB;
 
-            ICryptoTransform crypt = tdes.CreateEncryptor();
-
-            return (crypt.TransformFinalBlock(original, 0, original.Length));
+                using (ICryptoTransform crypt = tdes.CreateEncryptor())
+                {
+                    return (crypt.TransformFinalBlock(original, 0, original.Length));
+                }
+            }
         }
 
         public static byte[] Decrypt(byte[] encrypted, byte[] key)
         {
-            TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider();
-            tdes.Key = Encryption.MakeMD5(key);
-            tdes.Mode = CipherMode.ECB;
+            using (TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider())
+            {
+                tdes.Key = Encryption.MakeMD5(key);
+                tdes.Mode = CipherMode.ECB;
 
-            ICryptoTransform cTransform = tdes.CreateDecryptor();
-            return (cTransform.TransformFinalBlock(encrypted, 0, encrypted.Length));
+                using (ICryptoTransform cTransform = tdes.CreateDecryptor())
+                {
+                    return (cTransform.TransformFinalBlock(encrypted, 0, encrypted.Length));
+                }
+            }
         }
 
         public static byte[] Encrypt(byte[] original)

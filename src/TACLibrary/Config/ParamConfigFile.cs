@@ -74,6 +74,12 @@ namespace TACLibrary.Config
                     if (gotMutex)
                         break;
                 }
+                catch (AbandonedMutexException)
+                {
+                    // The wait got the mutex that another owner left without releasing it.
+                    gotMutex = true;
+                    break;
+                }
                 catch { }
             }
 
@@ -217,6 +223,8 @@ namespace TACLibrary.Config
 
         private void Load()
         {
+            var previousDict = this._dict;
+            var previousCategorizedDict = this._categorizedDict;
             try
             {
                 if (!File.Exists(this._filePath))
@@ -260,10 +268,9 @@ namespace TACLibrary.Config
             }
             catch
             {
-                if (_dict == null)
-                    this._dict = new Dictionary<string, string>();
-                if (this._categorizedDict == null)
-                    this._categorizedDict = new Dictionary<string, Dictionary<string, string>>();
+                // Keep the settings read before: a file that cannot be read now is not an empty one.
+                this._dict = previousDict ?? new Dictionary<string, string>();
+                this._categorizedDict = previousCategorizedDict ?? new Dictionary<string, Dictionary<string, string>>();
 
                 this._lastSize = -1;
                 this._lastTime = DateTime.MinValue;

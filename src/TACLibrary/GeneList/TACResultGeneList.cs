@@ -38,7 +38,7 @@ namespace TACLibrary.GeneList
         {
             try
             {
-                if (MemoryCache.Default.Get(PartName) is int[] cachedIds &&
+                if (MemoryCache.Default.Get(_tacResult.FilePath + "|" + PartName) is int[] cachedIds &&
                     cachedIds.Length == Info.Count)
                     return cachedIds;
             }
@@ -101,7 +101,7 @@ namespace TACLibrary.GeneList
         {
             try
             {
-                MemoryCache.Default.Set(PartName, ids, new CacheItemPolicy() { SlidingExpiration = TimeSpan.FromMinutes(5) });
+                MemoryCache.Default.Set(_tacResult.FilePath + "|" + PartName, ids, new CacheItemPolicy() { SlidingExpiration = TimeSpan.FromMinutes(5) });
             }
             catch
             {

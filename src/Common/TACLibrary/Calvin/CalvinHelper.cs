@@ -29,8 +29,12 @@ namespace TACLibrary.Calvin
                                                 RedirectStandardOutput = true
                                             };
                     process.Start();
+                    // Drain the redirected output so that the converter never blocks on a full pipe.
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
                     if (!process.WaitForExit(60*1000*60))
                     {
+                        process.Kill();
                         throw new Exception("timeout while waiting for apt-cel-convert.exe");
                     }
                     else if (process.ExitCode == 0)

@@ -57,12 +57,14 @@ namespace TACLibrary.H5
 
             if (h5tclass != H5T.H5TClass.FLOAT)
             {
+                Dispose();
                 throw new Exception("Expecting Float as H5Tclass but found " + h5tclass);
             }
 
             long[] dims = H5S.getSimpleExtentDims(_spaceId);
             if (dims.Length != 2)
             {
+                Dispose();
                 throw new Exception(string.Format(
                     "Expecting dimension's length to be equal to 2. DataGroup={0} DataSet={1}",
                     dataGroupName, dataSetName));
@@ -81,6 +83,7 @@ namespace TACLibrary.H5
 
         public void Dispose()
         {
+            if (_bufferSpaceId != null) { H5S.close(_bufferSpaceId); }
             if (_typeId != null) { H5T.close(_typeId); }
             if (_spaceId != null) { H5S.close(_spaceId); }
             if (_dataSetId != null) { H5D.close(_dataSetId); }
@@ -128,6 +131,7 @@ namespace TACLibrary.H5
                     {
                         _count[0] = RowCount - _currentBufferStartIndex;
                         _buffer = new float[_count[0], ColCount];
+                        H5S.close(_bufferSpaceId);
                         _bufferSpaceId = H5S.create_simple(2, new long[] { _count[0], ColCount });
                     }
 
@@ -158,6 +162,7 @@ namespace TACLibrary.H5
             }
             
             _buffer = new float[_rowBufferCount, ColCount];
+            if (_bufferSpaceId != null) { H5S.close(_bufferSpaceId); }
             _bufferSpaceId = H5S.create_simple(2, new long[] { _rowBufferCount, ColCount });
             _count = new long[2] { _rowBufferCount, ColCount };
             _currentBufferStartIndex = RowCount + 1; // so we force the read at MoveNext()

@@ -21,7 +21,15 @@ namespace TACLibrary.H5
             _filePath = filePath;
             _fileID = H5F.open(filePath, H5F.OpenMode.ACC_RDONLY);
             _rootGroup = new H5DataGroupInfo();
-            GetGroupInfo("/", _rootGroup);
+            try
+            {
+                GetGroupInfo("/", _rootGroup);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public FloatDataSetRowReader GetFloatDataSetRowEnumerator(string dataGroupName, string dataSetName)
@@ -173,7 +181,7 @@ namespace TACLibrary.H5
                 }
 
                 H5DataTypeId dataTypeID = new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT);
-                float[] dataValues = new float[dims[0]];
+                float[] dataValues = new float[dims.Aggregate(1L, (n, d) => n * d)];
                 H5D.read(dataSetID, dataTypeID, new H5Array<float>(dataValues));
 
                 return dataValues;
@@ -321,7 +329,7 @@ namespace TACLibrary.H5
                 }
 
                 H5DataTypeId dataTypeID = new H5DataTypeId(H5T.H5Type.NATIVE_INT);
-                int[] dataValues = new int[dims[0]];
+                int[] dataValues = new int[dims.Aggregate(1L, (n, d) => n * d)];
                 H5D.read(dataSetID, dataTypeID, new H5Array<int>(dataValues));
 
                 return dataValues;

@@ -500,7 +500,7 @@ namespace TACLibrary.Analysis
                         int signalColumnOffset = cursor.GetColumnOffset(signalColumn);
                         var dabgColumn = cursor.Columns.FirstOrDefault(c => "Detection".Equals(c.Name, StringComparison.OrdinalIgnoreCase)) as Column<float>;
                         int dabgOffset = dabgColumn != null ? cursor.GetColumnOffset(dabgColumn) : -1;
-                        bool hasDABG = dabgColumn != null;
+                        bool hasDABG = dabgColumn != null && dabgs != null;
                         float[] extractedSignals = new float[cursor.RowCount];
                         float[] extractedDabgs = hasDABG ? new float[cursor.RowCount] : null;
                         if (cursor.RowCount != probesetIDs.Length)

@@ -48,7 +48,16 @@ namespace TACLibrary.Table.Columns
                     _bufferedEndIndex += _bufferSize;
                     bufferSize = _bufferByteSize;
                 }
-                _stream.Read(_buffer, 0, bufferSize);
+                int read = 0;
+                while (read < bufferSize)
+                {
+                    int count = _stream.Read(_buffer, read, bufferSize - read);
+                    if (count <= 0)
+                    {
+                        break;
+                    }
+                    read += count;
+                }
             }
             return GetCurrentIndexData();
         }

@@ -14,6 +14,7 @@ w(f, "general/counts", c(7L, -8L, 100000L))
 w(f, "general/utf8", c("h\u00e9llo", "\u00f1u"), encoding = "UTF-8")
 w(f, "general/varstr", c("one", "three"), variableLengthString = TRUE)
 w(f, "sample/matrix", t(matrix(c(0:11) + 0.5, nrow = 4, byrow = TRUE)))
+w(f, "sample/int_matrix", t(matrix(0:5, nrow = 2, byrow = TRUE)))
 w(f, "sample/nested/x", 1L)
 w(f, "root_floats", c(1, 2))
 
