@@ -13,6 +13,14 @@ namespace TACLibrary.GeneList
         public string PartName { get; private set; }
         public TACGeneListInfo Info { get; private set; }
 
+        /// <summary>
+        /// The list's key in the process-wide cache: its part within this result file.
+        /// </summary>
+        private string CacheKey
+        {
+            get { return _tacResult.FilePath + "|" + PartName; }
+        }
+
         public event Action<TACResultGeneList> Updated;
 
         public TACResultGeneList(TACResult tacResult, string partName)
@@ -38,7 +46,7 @@ namespace TACLibrary.GeneList
         {
             try
             {
-                if (MemoryCache.Default.Get(_tacResult.FilePath + "|" + PartName) is int[] cachedIds &&
+                if (MemoryCache.Default.Get(CacheKey) is int[] cachedIds &&
                     cachedIds.Length == Info.Count)
                     return cachedIds;
             }
@@ -101,7 +109,7 @@ namespace TACLibrary.GeneList
         {
             try
             {
-                MemoryCache.Default.Set(_tacResult.FilePath + "|" + PartName, ids, new CacheItemPolicy() { SlidingExpiration = TimeSpan.FromMinutes(5) });
+                MemoryCache.Default.Set(CacheKey, ids, new CacheItemPolicy() { SlidingExpiration = TimeSpan.FromMinutes(5) });
             }
             catch
             {
