@@ -1,6 +1,6 @@
 // Stand-in for the maker's library-file server (the NetAffx listing and download service), which cannot be had here.
-// Written from its only caller, LibraryDownloader (src/Downloader/LibraryDownloader.cs), and the JSON that
-// LibraryInfoJSON.Parse (src/TACLibrary/Downloader/LibrarySoftwareJSON.cs) reads. It serves the files of one folder:
+// Written from its only caller, LibraryDownloader (src/TACLibrary/Downloader/LibraryDownloader.cs), and the JSON that
+// LibraryInfoJSON.Parse (src/TACLibrary/Downloader/LibraryInfoJSON.cs) reads. It serves the files of one folder:
 // - GET <ListingUrl>&files=a,b[&array_type=T] or <ListingUrl>&file_type=X: a JSON array of the matching entries
 //   {size_actual, pkg_name, name, path, compression_type, date "yyyyMMdd-HH:mm:ss" (UTC), type, file_checksum,
 //   zip_checksum, size_compressed}; no filter given lists everything. The user and password in the URL are kept

@@ -175,7 +175,7 @@ namespace TACLibrary.Tests
 			File.WriteAllText(Path.Combine(dir, name), text);
 		}
 
-		/// <summary>A .tac_array_config (src/TACLibrary/Config/TACArrayConfig.cs, src/Config/TACArrayConfigVersion.cs).</summary>
+		/// <summary>A .tac_array_config (src/TACLibrary/Config/TACArrayConfig.cs, src/TACLibrary/Config/TACArrayConfigVersion.cs).</summary>
 		private static string Config(string arrayType, string version)
 		{
 			return "<ArrayConfig arrayType=\"" + arrayType + "\" version=\"1.0\"><ArrayConfigVersion version=\"" + version + "\">"
