@@ -274,13 +274,13 @@ namespace TACLibrary.Analysis
         private void OnRunExpression(TACResult tacResult, DesignMatrix designMatrix, ContrastMatrix contrastMatrix, DesignMatrix blockingMatrix, string inputBlobFilePath, string outputFolder)
         {
             //1. create design matrix
-            var attributeMatrixTue = GetTempFileInfo(Path.Combine(outputFolder, "attribute_matrix.txt"), false);
-            var designMatrixTue = GetTempFileInfo(Path.Combine(outputFolder, "design_matrix.txt"), false);
-            var contrastMatrixTue = GetTempFileInfo(Path.Combine(outputFolder, "contrast_matrix.txt"), false);
+            var attributeMatrixFile = GetTempFileInfo(Path.Combine(outputFolder, "attribute_matrix.txt"), false);
+            var designMatrixFile = GetTempFileInfo(Path.Combine(outputFolder, "design_matrix.txt"), false);
+            var contrastMatrixFile = GetTempFileInfo(Path.Combine(outputFolder, "contrast_matrix.txt"), false);
             
-            WriteAttributeMatrix(_attributeTable, attributeMatrixTue.FilePath);
-            WriteDesignMatrix(designMatrix, designMatrixTue.FilePath);
-            WriteContrastMatrix(contrastMatrix, contrastMatrixTue.FilePath);
+            WriteAttributeMatrix(_attributeTable, attributeMatrixFile.FilePath);
+            WriteDesignMatrix(designMatrix, designMatrixFile.FilePath);
+            WriteContrastMatrix(contrastMatrix, contrastMatrixFile.FilePath);
 
             TempFileInfo designMatrixFormatted = GetTempFileInfo(Path.Combine(outputFolder, "DM.txt"), false);
             TempFileInfo contrastMatrixFormatted = GetTempFileInfo(Path.Combine(outputFolder, "CM.txt"), false);
@@ -320,13 +320,13 @@ namespace TACLibrary.Analysis
             }
 
             List<string> args = new List<string>();
-            args.Add($"--attribute_matrix=\"{attributeMatrixTue.FilePath}\"");
-            args.Add($"--design_matrix=\"{designMatrixTue.FilePath}\"");
+            args.Add($"--attribute_matrix=\"{attributeMatrixFile.FilePath}\"");
+            args.Add($"--design_matrix=\"{designMatrixFile.FilePath}\"");
             if (blockingMatrixFile != null)
             {
                 args.Add($"--blocking_matrix=\"{blockingMatrixFile.FilePath}\"");
             }
-            args.Add($"--contrast_matrix=\"{contrastMatrixTue.FilePath}\"");
+            args.Add($"--contrast_matrix=\"{contrastMatrixFile.FilePath}\"");
             args.Add($"--input_blob=\"{inputBlobFilePath}\"");
             args.Add($"--output_file=\"{limmaOutputFile.FilePath}\"");
             args.Add($"--out_cache_file=\"{sampleDataFile.FilePath}\"");
@@ -397,9 +397,9 @@ namespace TACLibrary.Analysis
 
                     OnStepChanged("Running Splicing Event Estimation");
 
-                    float pPriExonCutoff = _algorithmSetting.EventAlgorithmOption == Config.EventAlgorithmOption.EventEstimation ? spliceEventCutoff : 0.01F;
+                    float scoreCutOff = _algorithmSetting.EventAlgorithmOption == Config.EventAlgorithmOption.EventEstimation ? spliceEventCutoff : 0.01F;
 
-                    SplicingAnalysis.SplicingEventsAlgorithm spliceEstimation = new SplicingAnalysis.SplicingEventsAlgorithm(tacResult.AlgorithmSetting, Utils.GetLibraryFilePath(tacResult.MapFileName, _libPath, true), this._cancellationToken, pPriExonCutoff);
+                    SplicingAnalysis.SplicingEventsAlgorithm spliceEstimation = new SplicingAnalysis.SplicingEventsAlgorithm(tacResult.AlgorithmSetting, Utils.GetLibraryFilePath(tacResult.MapFileName, _libPath, true), this._cancellationToken, scoreCutOff);
                     spliceEstimation.Run(tacResult, contrastMatrix);
 
                     if(_algorithmSetting.EventAlgorithmOption == Config.EventAlgorithmOption.Both)
@@ -802,8 +802,8 @@ namespace TACLibrary.Analysis
 
             try
             {
-                string arguElse = ConstructFullAlgorithmString(celFileListPath, aptOutputDir, _arrayType, chpSuffix, _summarizeMethod, _libPath);
-                RunProcess(exePath, arguElse);
+                string arguments = ConstructFullAlgorithmString(celFileListPath, aptOutputDir, _arrayType, chpSuffix, _summarizeMethod, _libPath);
+                RunProcess(exePath, arguments);
 
                 if (needRenameCEL)
                 {
@@ -1062,22 +1062,22 @@ namespace TACLibrary.Analysis
 
         private string ConstructFullAlgorithmString(string celFileListPath, string aptOutputDir, string arrayType, string chpSuffix, Config.ProbesetSummarizeMethod method, string libPath)
         {
-            List<string> arguElse = new List<string>(method.Parameters.Count);
+            List<string> parameterArgs = new List<string>(method.Parameters.Count);
             foreach (KeyValuePair<string, Config.ProbesetSummarizeParameter> param in method.Parameters)
             {
                 if (param.Value.IsFile && !string.IsNullOrEmpty(param.Value.Value) && param.Value.Value.Contains(" ") &&
                     !param.Value.Value.StartsWith("\"") && !param.Value.Value.EndsWith("\""))
                 {
-                    arguElse.Add(string.Format("{0} \"{1}\"", param.Key, param.Value.Value));
+                    parameterArgs.Add(string.Format("{0} \"{1}\"", param.Key, param.Value.Value));
                 }
                 else
                 {
-                    arguElse.Add(string.Format("{0} {1}", param.Key, param.Value.Value));
+                    parameterArgs.Add(string.Format("{0} {1}", param.Key, param.Value.Value));
                 }
             }
 
             return string.Format("--program-name {0} --program-company {1} --program-version {2} --analysis-files-path \"{3}\" --cel-files \"{4}\" -o \"{5}\" --chip-type {6} --cc-chp-output --set-analysis-name {7} {8}",
-                PROGRAM_NAME, PROGRAM_COMPANY, Utils.GetApplicationVersion(), RemoveDirectoryTrailingSlash(libPath), celFileListPath, RemoveDirectoryTrailingSlash(aptOutputDir), arrayType, chpSuffix, string.Join(" ", arguElse));
+                PROGRAM_NAME, PROGRAM_COMPANY, Utils.GetApplicationVersion(), RemoveDirectoryTrailingSlash(libPath), celFileListPath, RemoveDirectoryTrailingSlash(aptOutputDir), arrayType, chpSuffix, string.Join(" ", parameterArgs));
         }
 
         private static string RemoveDirectoryTrailingSlash(string directoryPath)

@@ -277,7 +277,7 @@ namespace TACLibrary.Config
         {
             try
             {
-                var hidRet = new List<TACArrayConfig>();
+                var arrayConfigs = new List<TACArrayConfig>();
                 var configFiles = Directory.GetFiles(this.LibraryPath, "*.tac_array_config");
                 
                 foreach (var configFile in configFiles)
@@ -286,14 +286,14 @@ namespace TACLibrary.Config
                     {
                         var cfg = new TACArrayConfig(configFile);
                         if (cfg != null)
-                            hidRet.Add(cfg);
+                            arrayConfigs.Add(cfg);
                     }
                     catch {}
                 }
 
-                hidRet = hidRet.OrderBy(c => c.ArrayType).ToList();
+                arrayConfigs = arrayConfigs.OrderBy(c => c.ArrayType).ToList();
 
-                return hidRet;
+                return arrayConfigs;
             }
             catch
             {

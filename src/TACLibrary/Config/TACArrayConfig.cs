@@ -60,8 +60,8 @@ namespace TACLibrary.Config
                     XPathNavigator algorithmSettingNav = arrayConfigNav.SelectSingleNode("TACAlgorithmSetting");
                     if (algorithmSettingNav != null)
                     {
-                        var arlySetting = TACAlgorithmSetting.Load(algorithmSettingNav);
-                        this.AlgorithmSetting = TACAlgorithmSetting.Merge(arlySetting, this.AlgorithmSetting, true);
+                        var arrayConfigSetting = TACAlgorithmSetting.Load(algorithmSettingNav);
+                        this.AlgorithmSetting = TACAlgorithmSetting.Merge(arrayConfigSetting, this.AlgorithmSetting, true);
                     }
 
                     string userSettingBakPath = Path.Combine(ConfigService.Instance.LibraryPath, this.ArrayType + ".user.algorithm_setting");
@@ -69,8 +69,8 @@ namespace TACLibrary.Config
                     {
                         if (File.Exists(userSettingBakPath))
                         {
-                            var arlyUserSetting = TACAlgorithmSetting.Load(File.OpenRead(userSettingBakPath));
-                            this.AlgorithmSetting = TACAlgorithmSetting.Merge(arlyUserSetting, this.AlgorithmSetting, false);
+                            var userSetting = TACAlgorithmSetting.Load(File.OpenRead(userSettingBakPath));
+                            this.AlgorithmSetting = TACAlgorithmSetting.Merge(userSetting, this.AlgorithmSetting, false);
                         }
                     }
                     catch

@@ -42,8 +42,8 @@ namespace TACLibrary.SplicingAnalysis
             var tcTable = tacResult.TableManager.GetTableAccessor("tc_table");
             var pjTable = tacResult.TableManager.GetTableAccessor("pj_table");
 
-            // e.g. tranControlled[10] returns a list of probeset index on the pj table.
-            var tranControlled = new List<int>[tcTable.RowCount];
+            // e.g. tcProbesets[10] returns a list of probeset index on the pj table.
+            var tcProbesets = new List<int>[tcTable.RowCount];
             var tcIndexCol = pjTable.GetColumn<int>(new ColumnIdentifier("probeset_index_as"), false);
             var pjIDCol = pjTable.GetColumn<string>(new ColumnIdentifier(pjTable.IDColumnKey), false);
             for (var pjIndex = 0; pjIndex < pjTable.RowCount; pjIndex++)
@@ -52,20 +52,20 @@ namespace TACLibrary.SplicingAnalysis
 
                 if (tcIndexCol.TryGetValue(pjIndex, out tcIndex))
                 {
-                    var controlled = tranControlled[tcIndex];
+                    var probesets = tcProbesets[tcIndex];
 
-                    if (controlled == null)
+                    if (probesets == null)
                     {
-                        controlled = new List<int>();
-                        tranControlled[tcIndex] = controlled;
+                        probesets = new List<int>();
+                        tcProbesets[tcIndex] = probesets;
                     }
 
-                    controlled.Add(pjIndex);
+                    probesets.Add(pjIndex);
                 }
             }
 
 
-            // e.g. tcIDs[10] returns id of the tranc index.
+            // e.g. tcIDs[10] returns id of the tc index.
             var tcIDs = new string[tcTable.RowCount];
             var tcIDCol = tcTable.GetColumn<string>(new ColumnIdentifier(tcTable.IDColumnKey), false);
             foreach (var contrast in contrastMatrix.Contrasts)
@@ -78,8 +78,8 @@ namespace TACLibrary.SplicingAnalysis
                     for (var tcIndex = 0; tcIndex < tcTable.RowCount; tcIndex++)
                     {
                         if (tcIDs[tcIndex] != null) continue;
-                        var tran = tranControlled[tcIndex];
-                        if (tran == null || tran.Count == 0) continue;
+                        var probesets = tcProbesets[tcIndex];
+                        if (probesets == null || probesets.Count == 0) continue;
 
                         bool isExpressed1, isExpressed2;
                         if (expCol1.TryGetValue(tcIndex, out isExpressed1) && expCol2.TryGetValue(tcIndex, out isExpressed2) && isExpressed1 && isExpressed2)
@@ -100,26 +100,26 @@ namespace TACLibrary.SplicingAnalysis
                 var id = tcIDs[tcIndex];
                 if (id == null) continue;
 
-                var pair = tranControlled[tcIndex];
-                if (pair == null || pair.Count == 0) continue;
+                var probesets = tcProbesets[tcIndex];
+                if (probesets == null || probesets.Count == 0) continue;
 
                 _cancellationToken.ThrowIfCancellationRequested();
                 var structure = _structureReader.GetStructure(id);
                 if (structure == null) continue;
 
                 var data = new TCAnalysis(tcIndex);
-                foreach (var pairIndex in pair)
+                foreach (var pjIndex in probesets)
                 {
                     string eachID;
-                    if (!pjIDCol.TryGetValue(pairIndex, out eachID)) throw new Exception(string.Format("Unable to get ID for row {0} in the table {1}.", pairIndex, pjTable.TableName));
+                    if (!pjIDCol.TryGetValue(pjIndex, out eachID)) throw new Exception(string.Format("Unable to get ID for row {0} in the table {1}.", pjIndex, pjTable.TableName));
 
                     if (eachID.StartsWith("PSR", StringComparison.OrdinalIgnoreCase))
                     {
-                        data.PSRs.Add(new PsrAnalysis(eachID, pairIndex));
+                        data.PSRs.Add(new PsrAnalysis(eachID, pjIndex));
                     }
                     else if (eachID.StartsWith("JUC", StringComparison.OrdinalIgnoreCase))
                     {
-                        data.Junctions.Add(new JunctionAnalysis(eachID, pairIndex));
+                        data.Junctions.Add(new JunctionAnalysis(eachID, pjIndex));
                     }
                 }
 
@@ -329,7 +329,7 @@ namespace TACLibrary.SplicingAnalysis
             var psrs = psrCluster.Psrs.Where(p => !p.Type.Equals(PsrType.ADDBACK)).ToList();
             psrs.Sort();
 
-            // Reverse genomic PSR order for negative TranControl clusters
+            // Reverse genomic PSR order for negative transcript clusters
             if (psrCluster.Strand == Strand.Negative)
             {
                 psrs.Reverse();

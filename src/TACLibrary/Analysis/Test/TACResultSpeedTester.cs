@@ -105,8 +105,8 @@ namespace TACLibrary.Analysis.Test
 				currentCol.Save();
 			}
 			
-			using (Stream donStream = tacResult.GetNewDestinationStream("sample_data_blob.bin", FileMode.Create, FileAccess.ReadWrite, CompressionOption.NotCompressed))
-			using (BinaryWriter binWriter = new BinaryWriter(donStream))
+			using (Stream blobStream = tacResult.GetNewDestinationStream("sample_data_blob.bin", FileMode.Create, FileAccess.ReadWrite, CompressionOption.NotCompressed))
+			using (BinaryWriter binWriter = new BinaryWriter(blobStream))
 			{
 				binWriter.Write(457982139); //ID
 				binWriter.Write(values.Count); //numProbes
