@@ -270,13 +270,13 @@ namespace TACLibrary
 
                                     foreach (string entry in entries)
                                     {
-                                        string entry2 = entry.Trim();
-                                        if (IsNonEmpty(entry2))
+                                        string trimmedEntry = entry.Trim();
+                                        if (IsNonEmpty(trimmedEntry))
                                         {
                                             if (hasSubfields)
                                             {
                                                 // need further split by "//"
-                                                var subfields = entry2.Split(SUBFIELD_SEPARATOR, StringSplitOptions.RemoveEmptyEntries);
+                                                var subfields = trimmedEntry.Split(SUBFIELD_SEPARATOR, StringSplitOptions.RemoveEmptyEntries);
 
                                                 for (int i = 0; i < colInfos.Length; i++)
                                                 {
@@ -300,7 +300,7 @@ namespace TACLibrary
                                                     }
                                                     else
                                                     {
-                                                        stringSets[i].Add(entry2);
+                                                        stringSets[i].Add(trimmedEntry);
                                                     }
                                                 }
                                             }
@@ -308,7 +308,7 @@ namespace TACLibrary
                                             {
                                                 for (int i = 0; i < colInfos.Length; i++)
                                                 {
-                                                    stringSets[i].Add(entry2);
+                                                    stringSets[i].Add(trimmedEntry);
                                                 }
                                             }
 
@@ -417,16 +417,16 @@ namespace TACLibrary
                                 }
                             }
 
-                            if (repeatedIDMapping != null &&repeatedIDMapping.TryGetValue(transcriptGroupID, out var rowIndicesD1) )
+                            if (repeatedIDMapping != null &&repeatedIDMapping.TryGetValue(transcriptGroupID, out var repeatedRowIndices) )
                             {
                                 for (int colIndex = 0; colIndex < numData; colIndex++)
                                 {
                                     var column = tableColumns[colIndex];
-                                    if (column.TryGetValue(rowIndex, out var value1))
+                                    if (column.TryGetValue(rowIndex, out var value))
                                     {
-                                        foreach (int rowIndexD1 in rowIndicesD1)
+                                        foreach (int repeatedRowIndex in repeatedRowIndices)
                                         {
-                                            column.SetValue(rowIndexD1, value1);
+                                            column.SetValue(repeatedRowIndex, value);
                                         }
                                     }
                                 }
@@ -440,16 +440,16 @@ namespace TACLibrary
                     var groupColumn = tableColumns[groupIndex];
                     for (int i = 0; i < tableAccessor.RowCount; i++)
                     {
-                        if (!groupColumn.TryGetValue(i,out var value1) || value1 == null)
+                        if (!groupColumn.TryGetValue(i,out var value) || value == null)
                             groupColumn.SetValue(i, "Other");
                     }
                 }
 
-                var result1 = tableColumns.ToArray<ITableColumn>();
+                var resultColumns = tableColumns.ToArray<ITableColumn>();
                 // save and make sure long values are converted to numbers for faster filtering by "Start" and "Stop"
-                for (int i = 0; i < result1.Length; i++)
+                for (int i = 0; i < resultColumns.Length; i++)
                 {
-                    var stringTableCol = (ITableColumn<string>)result1[i];
+                    var stringTableCol = (ITableColumn<string>)resultColumns[i];
                     if (stringTableCol.ColumnID.ColumnKey == "Start" || stringTableCol.ColumnID.ColumnKey == "Stop" || stringTableCol.ColumnID.ColumnKey == "_EXON_Start" || stringTableCol.ColumnID.ColumnKey == "_EXON_Stop")
                     {
                         tableAccessor.RemoveColumn(stringTableCol.ColumnID);
@@ -464,7 +464,7 @@ namespace TACLibrary
                         }
 
                         longCol.Save();
-                        result1[i] = longCol;
+                        resultColumns[i] = longCol;
                     }
                     else
                     {
@@ -472,7 +472,7 @@ namespace TACLibrary
                     }
                 }
 
-                return result1;
+                return resultColumns;
             }
         }
 

@@ -152,10 +152,10 @@ namespace TACLibrary
 
             if (!string.IsNullOrEmpty(tac.TranscriptAnnotationFileName))
             {
-                string feFilePath = Path.Combine(libPath, tac.TranscriptAnnotationFileName);
-                if (File.Exists(feFilePath))
+                string transcriptAnnotationFilePath = Path.Combine(libPath, tac.TranscriptAnnotationFileName);
+                if (File.Exists(transcriptAnnotationFilePath))
                 {
-                    using (StreamReader reader = new StreamReader(feFilePath))
+                    using (StreamReader reader = new StreamReader(transcriptAnnotationFilePath))
                     {
                         Dictionary<string, string> headers;
                         Utils.SkipHeaders(reader, out headers);
@@ -243,9 +243,9 @@ namespace TACLibrary
 
         private void WriteInfo()
         {
-            using (Stream out1 = GetNewDestinationStream("Info.xml"))
+            using (Stream infoStream = GetNewDestinationStream("Info.xml"))
             {
-                using (var writer = new XmlTextWriter(out1, null))
+                using (var writer = new XmlTextWriter(infoStream, null))
                 {
                     writer.Formatting = Formatting.Indented;
 

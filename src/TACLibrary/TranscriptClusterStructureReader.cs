@@ -360,29 +360,29 @@ namespace TACLibrary
                     if (sources != null && sources.Length == publicIDs.Length)
                         source = sources[i];
 
-                    TranscriptSource tc = TranscriptSource.Other;
+                    TranscriptSource transcriptSource = TranscriptSource.Other;
                     if (!String.IsNullOrEmpty(source))
                     {
                         if ("REF".Equals(source, StringComparison.OrdinalIgnoreCase))
-                            tc = TranscriptSource.RefSeq;
+                            transcriptSource = TranscriptSource.RefSeq;
                         else if ("ENS".Equals(source, StringComparison.OrdinalIgnoreCase) || "GEN".Equals(source, StringComparison.OrdinalIgnoreCase))
-                            tc = TranscriptSource.Ensembl;
+                            transcriptSource = TranscriptSource.Ensembl;
                     }
                     // We had an issue where some of the sources from the HUGO mapfile were XM even thought it is actually an Ensembl ID
                     // so we will also derive the source from the ID.
-                    if (tc == TranscriptSource.Other)
+                    if (transcriptSource == TranscriptSource.Other)
                     {
                         if (pubId.StartsWith("ENS"))
                         {
-                            tc = TranscriptSource.Ensembl;
+                            transcriptSource = TranscriptSource.Ensembl;
                         }
                         else if (pubId.StartsWith("NM") || pubId.StartsWith("NR") || pubId.StartsWith("XM") || pubId.StartsWith("XR"))
                         {
-                            tc = TranscriptSource.RefSeq;
+                            transcriptSource = TranscriptSource.RefSeq;
                         }
                     }
 
-                    pubIDs.Add(new TranscriptPublicID(pubId, tc));
+                    pubIDs.Add(new TranscriptPublicID(pubId, transcriptSource));
                 }
             }
             return pubIDs;

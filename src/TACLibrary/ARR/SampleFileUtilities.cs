@@ -104,7 +104,7 @@ namespace TACLibrary.ARR
 
 			Dictionary<string,string> iparams = GetIntensityParameters(chpFileName);
 
-			string barcode = GetSafeParam(iparams,"affymetrix-array-id");
+			string arrayId = GetSafeParam(iparams,"affymetrix-array-id");
 			GetSafeParam(iparams,"affymetrix-array-masterfileGUID");
 			string pegPos = GetSafeParam(iparams,"affymetrix-plate-peg-wellposition");
 			string arrayType = GetSafeParam(iparams,"affymetrix-array-type");
@@ -124,13 +124,13 @@ namespace TACLibrary.ARR
 			}
 			else
 			{
-				pa.ArrayName = barcode;
+				pa.ArrayName = arrayId;
 			}
 
 			pa.CreatedBy = System.Environment.UserName;
 			pa.CreatedDateTime = dateStr;
 			pa.CreatedStep = "Other";
-			pa.GUID = barcode;
+			pa.GUID = arrayId;
 			pa.PATAssignmentMethod = "None";
 
 			pa.LibraryPackageName = GetSafeParam(iparams,"affymetrix-library-package");

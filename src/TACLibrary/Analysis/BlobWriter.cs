@@ -419,13 +419,13 @@ namespace TACLibrary.Analysis
                     int signature = reader.ReadInt32();
 
                     int probesetCount = reader.ReadInt32();
-                    int probesetIDCount = reader.ReadInt32();
+                    int exonProbesetCount = reader.ReadInt32();
 
                     int sampleCount = reader.ReadInt32();
                     bool hasDABG = reader.ReadInt32() == 1;
                     long offset = reader.ReadInt64();
                     long dataSize = stream.Length - offset;
-                    long expectedDataSize = (long) probesetCount * sampleCount * 4L + (long) probesetIDCount * sampleCount * 4L;
+                    long expectedDataSize = (long) probesetCount * sampleCount * 4L + (long) exonProbesetCount * sampleCount * 4L;
                     if (hasDABG)
                     {
                         expectedDataSize *= 2L;
@@ -437,7 +437,7 @@ namespace TACLibrary.Analysis
                     }
 
                     probesetIDs = SampleDataReader.ReadStrings(probesetCount, reader);
-                    SampleDataReader.ReadStrings(probesetIDCount, reader);
+                    SampleDataReader.ReadStrings(exonProbesetCount, reader);
                     SampleDataReader.ReadStrings(sampleCount, reader);
 
                     signals = new float[probesetIDs.Length, chpFilePaths.Length];

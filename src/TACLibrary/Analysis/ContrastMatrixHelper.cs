@@ -439,20 +439,20 @@ namespace TACLibrary.Analysis
       string factor1 = factor1Col.ColumnName;
       string factor2 = factor2Col.ColumnName;
 
-      var level1Col = factor1Col.Levels;
-      var level2Col = factor2Col.Levels;
+      var factor1Levels = factor1Col.Levels;
+      var factor2Levels = factor2Col.Levels;
 
-      for (int index1 = 0; index1 < level1Col.Count; index1++)
+      for (int index1 = 0; index1 < factor1Levels.Count; index1++)
       {
-        for (int index2 = index1 + 1; index2 < level1Col.Count; index2++)
+        for (int index2 = index1 + 1; index2 < factor1Levels.Count; index2++)
         {
-          string level1 = level1Col[index1];
-          string level2 = level1Col[index2];
+          string level1 = factor1Levels[index1];
+          string level2 = factor1Levels[index2];
 
           var subContrastsData = new List<Tuple<Contrast, string>>();
-          for (int index3 = 0; index3 < level2Col.Count; index3++)
+          for (int index3 = 0; index3 < factor2Levels.Count; index3++)
           {
-            string level3 = level2Col[index3];
+            string level3 = factor2Levels[index3];
 
             Contrast subContrast = CreateSubContrast(
               contrastMatrix, designMatrix,

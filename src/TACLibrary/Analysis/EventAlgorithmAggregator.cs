@@ -12,9 +12,9 @@ namespace TACLibrary.Analysis
     public static void Aggregate(TACResult tacResult, ContrastMatrix contrastMatrix, float scoreCutOff)
     {
 
-      var pathWaysTable = tacResult.TableManager.GetTableAccessor("pj_table");
-      var probeSetIdCol = pathWaysTable.GetColumn<string>(new ColumnIdentifier(
-        pathWaysTable.IDColumnKey), false);
+      var pjTable = tacResult.TableManager.GetTableAccessor("pj_table");
+      var probeSetIdCol = pjTable.GetColumn<string>(new ColumnIdentifier(
+        pjTable.IDColumnKey), false);
 
       foreach (var contrast in contrastMatrix.Contrasts)
       {
@@ -22,37 +22,37 @@ namespace TACLibrary.Analysis
           continue;
 
         //Splice index information
-        var spliceIndexAs = pathWaysTable.GetColumn<float>(new ColumnIdentifier(
+        var spliceIndexAs = pjTable.GetColumn<float>(new ColumnIdentifier(
           "splice_index_as", contrast.ContrastIndex), false);
 
         //Prediction Event information
-        var eventPVals = pathWaysTable.GetColumn<float>(new ColumnIdentifier(
+        var eventPVals = pjTable.GetColumn<float>(new ColumnIdentifier(
           "event_pval_as", contrast.ContrastIndex), false);
-        var eventTypes = pathWaysTable.GetColumn<string>(new ColumnIdentifier(
+        var eventTypes = pjTable.GetColumn<string>(new ColumnIdentifier(
           "event_type_as", contrast.ContrastIndex), false);
-        var predictionEventIDs = pathWaysTable.GetColumn<int>(new ColumnIdentifier(
+        var predictionEventIDs = pjTable.GetColumn<int>(new ColumnIdentifier(
           "event_id_as", contrast.ContrastIndex), false);
         //Estimation Event information
-        var estimationScores = pathWaysTable.GetColumn<float>(new ColumnIdentifier(
+        var estimationScores = pjTable.GetColumn<float>(new ColumnIdentifier(
           "event_estimation_score_as", contrast.ContrastIndex), false);
-        var estimationEventTypes = pathWaysTable.GetColumn<string>(new ColumnIdentifier(
+        var estimationEventTypes = pjTable.GetColumn<string>(new ColumnIdentifier(
           "event_estimation_type_as", contrast.ContrastIndex), false);
-        var estimationEventIDs = pathWaysTable.GetColumn<int>(new ColumnIdentifier(
+        var estimationEventIDs = pjTable.GetColumn<int>(new ColumnIdentifier(
           "event_estimation_id_as", contrast.ContrastIndex), false);
 
         //Aggregation
-        var probeEventTypeCol = pathWaysTable.AddColumn(new ColumnIdentifier(
+        var probeEventTypeCol = pjTable.AddColumn(new ColumnIdentifier(
           "event_combined_type_as", contrast.ContrastIndex), "Event Name",
           TableColumnType.Normal, TableValueType.String, false, null, true) as ITableColumn<string>;
-        var probEventScoreCol = pathWaysTable.AddColumn(new ColumnIdentifier(
+        var probEventScoreCol = pjTable.AddColumn(new ColumnIdentifier(
           "event_combined_score_as", contrast.ContrastIndex), "Event Score",
           TableColumnType.Normal, TableValueType.Float, false, null, null) as ITableColumn<float>;
-        var probEventIDCol = pathWaysTable.AddColumn(new ColumnIdentifier(
+        var probEventIDCol = pjTable.AddColumn(new ColumnIdentifier(
           "event_combined_id_as", contrast.ContrastIndex), "Event ID",
           TableColumnType.Normal, TableValueType.Int, false, null, null) as ITableColumn<int>;
 
         Dictionary<int, int> eventIDsMapping = new Dictionary<int, int>();
-        for (int rowIndex = 0; rowIndex < pathWaysTable.RowCount; rowIndex++)
+        for (int rowIndex = 0; rowIndex < pjTable.RowCount; rowIndex++)
         {
           string probeSetID = probeSetIdCol.GetValue(rowIndex, string.Empty);
           if (probeSetID.StartsWith("JUC", StringComparison.OrdinalIgnoreCase))

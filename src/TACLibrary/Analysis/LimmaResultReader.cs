@@ -368,20 +368,20 @@ namespace TACLibrary.Analysis
             }
 
             var probesetIndicesColumn = exonTableAccessor.GetColumn<int>(new ColumnIdentifier("probeset_index_as"));
-            var newFDRs = new float[exonTableAccessor.RowCount];
+            var pValues = new float[exonTableAccessor.RowCount];
             var prevIndex = new KeyValuePair<int, bool>(-1, false);
             for (var r = 0; r < exonTableAccessor.RowCount; r++)
             {
-                newFDRs[r] = pValColumn.GetValue(r, float.NaN);
+                pValues[r] = pValColumn.GetValue(r, float.NaN);
                 
                 var probesetIndex = probesetIndicesColumn.GetValue(r, -1);
                 if(probesetIndex < 0)
                 {
-                    newFDRs[r] = float.NaN;
+                    pValues[r] = float.NaN;
                     continue;
                 }
 
-                if (!float.IsNaN(newFDRs[r]))
+                if (!float.IsNaN(pValues[r]))
                 {
                     //Check if the gene is expressed in all groups
                     bool isGeneExpressed;
@@ -404,7 +404,7 @@ namespace TACLibrary.Analysis
 
                     if (!isGeneExpressed)
                     {
-                        newFDRs[r] = float.NaN;
+                        pValues[r] = float.NaN;
                         continue;
                     }
 
@@ -421,17 +421,17 @@ namespace TACLibrary.Analysis
 
                     if (!isExonExpressed)
                     {
-                        newFDRs[r] = float.NaN;
+                        pValues[r] = float.NaN;
                         continue;
                     }
                 }
             }
 
-            var newFDRsArray = FDR.CalculateFDR(newFDRs);
+            var fdrs = FDR.CalculateFDR(pValues);
 
             var newColumn = (ITableColumn<float>)exonTableAccessor.AddColumn(new ColumnIdentifier("contrast_pval_adj_as", contrast.ContrastIndex), GetColumnName("contrast_pval_adj_as"),
                 TableColumnType.PValue, TableValueType.Float, false);
-            newColumn.SetValues(newFDRsArray);
+            newColumn.SetValues(fdrs);
             newColumn.Save();
         }
 

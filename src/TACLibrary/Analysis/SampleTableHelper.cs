@@ -43,10 +43,10 @@ namespace TACLibrary.Analysis
                 Dictionary<string, PercentilesInfo> allPercentilesForCurrentFile;
                 using (var chpStream = File.OpenRead(attributeTable.Rows[iFile].FilePath))
                 {
-                    CalvinData dataHeader;
-                    CalvinProcessor.OpenCalvinData(chpStream, out dataHeader);
+                    CalvinData calvinData;
+                    CalvinProcessor.OpenCalvinData(chpStream, out calvinData);
 
-                    foreach (var param in dataHeader.DataHeader.Parameters)
+                    foreach (var param in calvinData.DataHeader.Parameters)
                     {
                         var calvinParam = (Parameter)param;
 
@@ -112,7 +112,7 @@ namespace TACLibrary.Analysis
                         }
                     }
 
-                    allPercentilesForCurrentFile = GetPercentileInfo(dataHeader.DataHeader);
+                    allPercentilesForCurrentFile = GetPercentileInfo(calvinData.DataHeader);
                 }
 
                 if (percentiles != null)

@@ -384,9 +384,9 @@ namespace TACLibrary.Analysis
                 blockingMatrix.Serialize(tacResult.GetNewDestinationStream("blocking_matrix.xml", FileMode.Create, FileAccess.ReadWrite, CompressionOption.NotCompressed));
             }
 
-            using (var writer = new LimmaResultReader(tacResult, limmaOutputFile.FilePath, contrastMatrix, _attributeTable, _cancellationToken, _algorithmSetting))
+            using (var reader = new LimmaResultReader(tacResult, limmaOutputFile.FilePath, contrastMatrix, _attributeTable, _cancellationToken, _algorithmSetting))
             {
-                writer.Read();
+                reader.Read();
             }
 
             if(_analysisType == AnalysisType.GeneExonExp && _algorithmSetting.EventAlgorithmOption != Config.EventAlgorithmOption.EventPointer)
@@ -575,14 +575,14 @@ namespace TACLibrary.Analysis
         {
             string exePath = GetRExePath();
             string rScriptFilePath = Utils.GetAssemblyFilePath("fine_clustering.R", true);
-            TempFileInfo limmaOutputFile = GetTempFileInfo(Path.Combine(outputFolder, "clustering-output.h5"), false);
+            TempFileInfo clusteringOutputFile = GetTempFileInfo(Path.Combine(outputFolder, "clustering-output.h5"), false);
 
-            string probesetList = _algorithmSetting.GetString("EGAGeneList", null);
+            string geneListFilePath = _algorithmSetting.GetString("EGAGeneList", null);
             TempFileInfo transcriptListFile = GetTempFileInfo(Path.Combine(outputFolder, "transcript_list.txt"), false);
-            if(!string.IsNullOrEmpty(probesetList))
+            if(!string.IsNullOrEmpty(geneListFilePath))
             {
                 OnStepChanged("Creating probeset_id list");
-                GeneList.TACGeneListFile gl = new GeneList.TACGeneListFile(probesetList);
+                GeneList.TACGeneListFile gl = new GeneList.TACGeneListFile(geneListFilePath);
                 if(gl.Info.ArrayType == _arrayType && gl.IDs != null)
                 {
                     using(StreamWriter writer = new StreamWriter(transcriptListFile.FilePath, false))
@@ -599,7 +599,7 @@ namespace TACLibrary.Analysis
                     HashSet<string> probesets = GetIDsFromGeneSymbols(gl.Symbols);
                     if(probesets.Count == 0)
                     {
-                        throw new Exception(string.Format("No associating probesets found for the specified gene list \"{0}\"", Path.GetFileName(probesetList)));
+                        throw new Exception(string.Format("No associating probesets found for the specified gene list \"{0}\"", Path.GetFileName(geneListFilePath)));
                     }
                     using(StreamWriter writer = new StreamWriter(transcriptListFile.FilePath, false))
                     {
@@ -619,7 +619,7 @@ namespace TACLibrary.Analysis
             // pass algorithm parameters
             List<string> args = new List<string>();
             args.Add($"--input_blob=\"{blobFilePath}\"");
-            args.Add($"--output_file=\"{limmaOutputFile.FilePath}\"");
+            args.Add($"--output_file=\"{clusteringOutputFile.FilePath}\"");
             foreach (Config.TACAlgorithmParameter param in _algorithmSetting.Parameters.Values)
             {
                 if(param.Category == "EGA" && param.Key != "EGAGeneList")
@@ -635,7 +635,7 @@ namespace TACLibrary.Analysis
             OnStepChanged("Running Exploratory Grouping Analysis");
             RunProcess(exePath, $"\"{rScriptFilePath}\" {string.Join(" ", args)}");
 
-            return limmaOutputFile.FilePath;
+            return clusteringOutputFile.FilePath;
         }
 
         private HashSet<string> GetIDsFromGeneSymbols(string[] symbols)

@@ -21,10 +21,10 @@ namespace TACLibrary.Config
             {
                 webRequest.Timeout = _timeout;
 
-                HttpWebRequest webRequest2 = webRequest as HttpWebRequest;
-                if (webRequest2 != null)
+                HttpWebRequest httpWebRequest = webRequest as HttpWebRequest;
+                if (httpWebRequest != null)
                 {
-                    webRequest2.ReadWriteTimeout = _timeout;
+                    httpWebRequest.ReadWriteTimeout = _timeout;
                 }
             }
 

@@ -372,11 +372,11 @@ namespace TACLibrary.Config
 							method.Parameters.Add(p.Key, p.Value);
 						foreach (XPathNavigator parameterNav in methodNav.Select("Parameter"))
 						{
-							var name2 = parameterNav.GetAttribute("name", string.Empty);
+							var parameterName = parameterNav.GetAttribute("name", string.Empty);
 							var value = parameterNav.GetAttribute("value", string.Empty);
-							if (!string.IsNullOrEmpty(name2))
+							if (!string.IsNullOrEmpty(parameterName))
 							{
-								method.Parameters[name2] = new ProbesetSummarizeParameter(name2, value, parameterNav.GetAttribute("type", string.Empty), false);
+								method.Parameters[parameterName] = new ProbesetSummarizeParameter(parameterName, value, parameterNav.GetAttribute("type", string.Empty), false);
 							}
 						}
 						Methods.Add(method);
@@ -450,12 +450,12 @@ namespace TACLibrary.Config
 
 					foreach (XPathNavigator parameterNav in methodNav.Select("Parameter"))
 					{
-						var name2 = parameterNav.GetAttribute("name", string.Empty);
+						var parameterName = parameterNav.GetAttribute("name", string.Empty);
 						var value = parameterNav.GetAttribute("value", string.Empty);
 
-						if (!string.IsNullOrEmpty(name2))
+						if (!string.IsNullOrEmpty(parameterName))
 						{
-							method.Parameters[name2] = new ProbesetSummarizeParameter(name2, value, parameterNav.GetAttribute("type", string.Empty), false);
+							method.Parameters[parameterName] = new ProbesetSummarizeParameter(parameterName, value, parameterNav.GetAttribute("type", string.Empty), false);
 						}
 					}
 

@@ -53,21 +53,21 @@ namespace TACLibrary.Config
         private static TACProbesetFilterInfo GetFilterInfo(XPathNavigator filterNav)
         {
             if (filterNav == null) { return null; }
-            var f1 = new TACProbesetFilterInfo {IsCombined = GetBool(filterNav, "IsCombined"), FilterString = filterNav.GetAttribute("FilterString", string.Empty), Inverse = GetBool(filterNav, "Inverse"), ColumnName = filterNav.GetAttribute("ColumnName", string.Empty)};
-            if (f1.IsCombined)
+            var filterInfo = new TACProbesetFilterInfo {IsCombined = GetBool(filterNav, "IsCombined"), FilterString = filterNav.GetAttribute("FilterString", string.Empty), Inverse = GetBool(filterNav, "Inverse"), ColumnName = filterNav.GetAttribute("ColumnName", string.Empty)};
+            if (filterInfo.IsCombined)
             {
-                f1.Children = new List<TACProbesetFilterInfo>();
+                filterInfo.Children = new List<TACProbesetFilterInfo>();
                 foreach (XPathNavigator child in filterNav.Select("Filter"))
                 {
                     var childFilter = GetFilterInfo(child);
                     if (childFilter != null)
                     {
-                        f1.Children.Add(childFilter);
+                        filterInfo.Children.Add(childFilter);
                     }
                 }
             }
 
-            return f1;
+            return filterInfo;
         }
 
         private static bool GetBool(XPathNavigator nav, string attributeName, bool defaultValue = false)

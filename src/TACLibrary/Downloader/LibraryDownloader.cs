@@ -84,26 +84,26 @@ namespace TACLibrary.Downloader
             LibraryInfoJSON[] fileInfos = GetFileInfosByNames_Internal(arrayType, fileNames);
             if (!string.IsNullOrEmpty(arrayType))
             {
-                var fileNames2 = new List<string>();
+                var missingFileNames = new List<string>();
                 for (int i=0; i < fileNames.Length; i++)
                 {
                     if (fileInfos == null || !fileInfos.Any(f => f.name.Equals(fileNames[i], StringComparison.OrdinalIgnoreCase)))
                     {
-                        fileNames2.Add(fileNames[i]);
+                        missingFileNames.Add(fileNames[i]);
                     }
                 }
 
-                LibraryInfoJSON[] fileInfos2 = GetFileInfosByNames_Internal(string.Empty, fileNames2.ToArray());
-                if (fileInfos2 != null)
+                LibraryInfoJSON[] genericFileInfos = GetFileInfosByNames_Internal(string.Empty, missingFileNames.ToArray());
+                if (genericFileInfos != null)
                 {
-                    var fileInfosTmp = new List<LibraryInfoJSON>(fileInfos.Length + fileInfos2.Length);
+                    var allFileInfos = new List<LibraryInfoJSON>(fileInfos.Length + genericFileInfos.Length);
                     if (fileInfos != null)
                     {
-                        fileInfosTmp.AddRange(fileInfos);
+                        allFileInfos.AddRange(fileInfos);
                     }
 
-                    fileInfosTmp.AddRange(fileInfos2);
-                    fileInfos = fileInfosTmp.ToArray();
+                    allFileInfos.AddRange(genericFileInfos);
+                    fileInfos = allFileInfos.ToArray();
                 }
             }
 

@@ -30,13 +30,13 @@ namespace TACLibrary.GeneList
                     int symbolIndex = -1;
                     for (int i = 0; i < headers.Length; i++)
                     {
-                        string metadata = headers[i];
-                        if (string.IsNullOrEmpty(metadata))
+                        string header = headers[i];
+                        if (string.IsNullOrEmpty(header))
                             continue;
 
-                        if (symbolIndex == -1 && metadata.Equals("gene_symbol", StringComparison.OrdinalIgnoreCase))
+                        if (symbolIndex == -1 && header.Equals("gene_symbol", StringComparison.OrdinalIgnoreCase))
                             symbolIndex = i;
-                        else if (idIndex == -1 && metadata.Equals("probeset_id", StringComparison.OrdinalIgnoreCase))
+                        else if (idIndex == -1 && header.Equals("probeset_id", StringComparison.OrdinalIgnoreCase))
                             idIndex = i;
                     }
 

@@ -86,23 +86,23 @@ namespace TACLibrary.GeneList
         public void AddRows(System.Collections.Generic.IEnumerable<int> rowsToAdd)
         {
             int[] ids = GetRows();
-            var newIdLinkedList = new System.Collections.Generic.HashSet<int>();
+            var newIds = new System.Collections.Generic.HashSet<int>();
             foreach (var id in ids)
-                newIdLinkedList.Add(id);
+                newIds.Add(id);
             foreach (var id in rowsToAdd)
-                newIdLinkedList.Add(id);
-            Update(Info.Name, newIdLinkedList.ToArray());
+                newIds.Add(id);
+            Update(Info.Name, newIds.ToArray());
         }
 
         public void RemoveRows(System.Collections.Generic.IEnumerable<int> rowsToRemove)
         {
             int[] ids = GetRows();
-            var newIdLinkedList = new System.Collections.Generic.HashSet<int>();
+            var newIds = new System.Collections.Generic.HashSet<int>();
             foreach (var id in ids)
-                newIdLinkedList.Add(id);
+                newIds.Add(id);
             foreach (var id in rowsToRemove)
-                newIdLinkedList.Remove(id);
-            Update(Info.Name, newIdLinkedList.ToArray());
+                newIds.Remove(id);
+            Update(Info.Name, newIds.ToArray());
         }
 
         private void SetCache(int[] ids)

@@ -35,8 +35,8 @@ namespace TACLibrary.SampleData
             T[] samples = new T[_sampleCount];
             for (int i = 0; i < samples.Length; i++)
             {
-                var rowIndex = i * _sampleDataSize;
-                samples[i] = ReadData(_rowBytes, rowIndex);
+                var byteOffset = i * _sampleDataSize;
+                samples[i] = ReadData(_rowBytes, byteOffset);
             }
 
             Current = new ProbesetRow<T>(_currentIndex, samples);

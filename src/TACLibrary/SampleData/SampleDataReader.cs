@@ -73,16 +73,16 @@ namespace TACLibrary.SampleData
                     HasDABG = reader.ReadInt32() == 1;
                     DataStartOffset = reader.ReadInt64();
 
-                    long expectedLength = stream.Length - DataStartOffset;
-                    long actualLength = (long)sizeof(float) * GeneProbesetCount * SampleCount + (long)sizeof(float) * ExonProbesetCount * SampleCount;
+                    long actualLength = stream.Length - DataStartOffset;
+                    long expectedLength = (long)sizeof(float) * GeneProbesetCount * SampleCount + (long)sizeof(float) * ExonProbesetCount * SampleCount;
                     if (HasDABG)
                     {
-                        actualLength *= 2;
+                        expectedLength *= 2;
                     }
 
-                    if (actualLength != expectedLength)
+                    if (expectedLength != actualLength)
                     {
-                        throw new Exception(string.Format("expected length = {0}, actual length = {1}", actualLength, expectedLength));
+                        throw new Exception(string.Format("expected length = {0}, actual length = {1}", expectedLength, actualLength));
                     }
                 }
             }

@@ -76,26 +76,26 @@ namespace TACLibrary.SplicingAnalysis
 				return;
 
 			bool bothFound = leftFound && rightFound;
-			float score_1 = 0;
-			float score_2 = 0;
+			float donorScore = 0;
+			float acceptorScore = 0;
 
 			if (leftFound)
-				score_1 = IdentifyDonorEvent(leftHalf, rightHalf);
+				donorScore = IdentifyDonorEvent(leftHalf, rightHalf);
 			if (rightFound)
-				score_2 = IdentifyAcceptorEvent(leftHalf, rightHalf);
-			if (score_1 > 0 || score_2 > 0)
+				acceptorScore = IdentifyAcceptorEvent(leftHalf, rightHalf);
+			if (donorScore > 0 || acceptorScore > 0)
 			{
-				if (bothFound && Math.Abs(score_1 - score_2) < 0.01f)
+				if (bothFound && Math.Abs(donorScore - acceptorScore) < 0.01f)
 				{
-					SetMultipleSplicingEvents(leftHalf, CassetteExonEvent.CASSETTE_EVENTNAME, score_1, true);
-					SetMultipleSplicingEvents(rightHalf, CassetteExonEvent.CASSETTE_EVENTNAME, score_2, true);
+					SetMultipleSplicingEvents(leftHalf, CassetteExonEvent.CASSETTE_EVENTNAME, donorScore, true);
+					SetMultipleSplicingEvents(rightHalf, CassetteExonEvent.CASSETTE_EVENTNAME, acceptorScore, true);
 				}
 				else
 				{
 					if (leftFound)
-						SetMultipleSplicingEvents(rightHalf, ALTERNATIVE_DONOR_EVENTNAME, score_1, true);
+						SetMultipleSplicingEvents(rightHalf, ALTERNATIVE_DONOR_EVENTNAME, donorScore, true);
 					if (rightFound)
-						SetMultipleSplicingEvents(leftHalf, ALTERNATIVE_ACCEPTOR_EVENTNAME, score_2, true);
+						SetMultipleSplicingEvents(leftHalf, ALTERNATIVE_ACCEPTOR_EVENTNAME, acceptorScore, true);
 				}
 			}
 		}

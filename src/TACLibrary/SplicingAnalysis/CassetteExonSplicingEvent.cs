@@ -240,9 +240,9 @@ namespace TACLibrary.SplicingAnalysis
 				return;
 
 			float currentSI;
-			float prevI;
-			float nextI;
-			if (GetSIAndPValues(currentPSR.Data, out currentSI, out prevI, out nextI))
+			float anovaPValue;
+			float fdrPValue;
+			if (GetSIAndPValues(currentPSR.Data, out currentSI, out anovaPValue, out fdrPValue))
 			{
 				if (!CheckIsoforms(currentPSR))
 					return;

@@ -453,9 +453,9 @@ namespace TACLibrary.SplicingAnalysis
 
         public PSRSplicingRow FindAdjacentPSR(PSRSplicingRow current, bool isNeighbor, bool searchLeft)
         {
-            const int direction = -1;
-            const int same = +1;
-            var step = (searchLeft ? direction : same);
+            const int leftStep = -1;
+            const int rightStep = +1;
+            var step = (searchLeft ? leftStep : rightStep);
             var index = current.Index;
             var startM = current;
 

@@ -327,7 +327,7 @@ namespace TACLibrary.Threshold
             if (_comparisonType == TACThresholdComparisonType.or)
             {
                 // Stop at the first column whose value is true
-                bool flag = false;
+                bool hasValue = false;
                 foreach (var col in _columns)
                 {
                     if (col.TryGetValue(rowIndex, out value))
@@ -336,11 +336,11 @@ namespace TACLibrary.Threshold
                         {
                             return true;
                         }
-                        flag = true;
+                        hasValue = true;
                     }
                 }
                 value = false;
-                return flag;
+                return hasValue;
             }
             else
             {

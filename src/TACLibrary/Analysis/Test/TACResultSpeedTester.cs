@@ -122,7 +122,7 @@ namespace TACLibrary.Analysis.Test
 				foreach (string sampleName in samples)
 					binWriter.Write(sampleName);
 				binWriter.Flush();
-				long namePosition = binWriter.BaseStream.Position;
+				long dataStartOffset = binWriter.BaseStream.Position;
 				
 				for (int rowIndex = 0; rowIndex < values.Count; rowIndex++)
 				{
@@ -132,7 +132,7 @@ namespace TACLibrary.Analysis.Test
 				
 				binWriter.Flush();
 				binWriter.Seek((int)position, SeekOrigin.Begin);
-				binWriter.Write(namePosition);
+				binWriter.Write(dataStartOffset);
 			}
 			
 			tacResult.Save();
