@@ -334,7 +334,7 @@ namespace TACLibrary.Analysis
                 using (BinaryWriter writer = new BinaryWriter(stream))
                 {
                     // Write the header
-                    writer.Write(0x1B4C40BB);
+                    writer.Write(SampleDataReader.MAGIC_NUMBER);
                     writer.Write(_probesetCount);
                     writer.Write(0);
                     writer.Write(_chpFilePaths.Length);

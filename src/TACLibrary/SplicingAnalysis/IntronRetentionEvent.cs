@@ -157,7 +157,7 @@ namespace TACLibrary.SplicingAnalysis
                     if (e.Position.Contains(location))
                     {
                         //10nt on left and right?
-                        if (location.Start - e.Position.Start >= 10 && e.Position.End - location.End >= 10)
+                        if (location.Start - e.Position.Start >= BASE_DIFFERENCE && e.Position.End - location.End >= BASE_DIFFERENCE)
                         {
                             f1 = true;
                         }

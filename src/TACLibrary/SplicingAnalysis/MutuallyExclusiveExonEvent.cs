@@ -205,12 +205,12 @@ namespace TACLibrary.SplicingAnalysis
             foreach (var t in tc.Transcripts)
             {
                 //check if this transcript spans either 1. exon 1 or exon 2
-                if (min - t.Position.Start < 10)
+                if (min - t.Position.Start < BASE_DIFFERENCE)
                 {
                     continue;
                 }
 
-                if (t.Position.End - max < 10)
+                if (t.Position.End - max < BASE_DIFFERENCE)
                 {
                     continue;
                 }

@@ -6,6 +6,7 @@ using TACLibrary;
 using System.IO.Packaging;
 using TACLibrary.Table;
 using TACLibrary.Config;
+using TACLibrary.SampleData;
 
 namespace TACLibrary.Analysis.Test
 {
@@ -108,7 +109,7 @@ namespace TACLibrary.Analysis.Test
 			using (Stream blobStream = tacResult.GetNewDestinationStream("sample_data_blob.bin", FileMode.Create, FileAccess.ReadWrite, CompressionOption.NotCompressed))
 			using (BinaryWriter binWriter = new BinaryWriter(blobStream))
 			{
-				binWriter.Write(457982139); //ID
+				binWriter.Write(SampleDataReader.MAGIC_NUMBER); //ID
 				binWriter.Write(values.Count); //numProbes
 				binWriter.Write(0); //index of names
 				
