@@ -90,8 +90,7 @@ namespace TACLibrary
 
             using (StreamReader reader = new StreamReader(new FileStream(annotationFilePath, FileMode.Open, FileAccess.Read, FileShare.Read)))
             {
-                var fieldIndexDict = new Dictionary<string, string>();
-                var headers = Utils.ParseLine(Utils.SkipHeaders(reader, out fieldIndexDict), ',');
+                var headers = Utils.ParseLine(Utils.SkipHeaders(reader, out _), ',');
 
                 int probesetIDIndex = -1; // column index of probeset id in the annotation file, both genome and exon
                 int seqnameIndex = -1; // column index of seqname in genome annotation file
@@ -502,8 +501,7 @@ namespace TACLibrary
         {
             using (var reader = new StreamReader(new FileStream(annotationFilePath, FileMode.Open, FileAccess.Read, FileShare.Read)))
             {
-                var fieldIndexDict = new Dictionary<string, string>();
-                var headers = Utils.ParseLine(Utils.SkipHeaders(reader, out fieldIndexDict), ',');
+                var headers = Utils.ParseLine(Utils.SkipHeaders(reader, out _), ',');
 
                 int probesetIDIndex = -1; // column index of probeset id in the annotation file, both genome and exon
                 int geneAssignmentIndex = -1; // column index of alignments, a special annotation column in genome, contains also Chromsome, Start and Stop

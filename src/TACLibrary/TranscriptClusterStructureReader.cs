@@ -21,7 +21,7 @@ namespace TACLibrary
             using (StreamReader sr = new StreamReader(new FileStream(mapFilePath, FileMode.Open, FileAccess.Read, FileShare.Read)))
             {
                 Dictionary<string, string> headers;
-                string firstValidLine = Utils.SkipHeaders(sr, out headers);
+                Utils.SkipHeaders(sr, out headers);
                 foreach (var kvp in headers)
                 {
                     if (kvp.Key.Equals("map-file-format-version", StringComparison.OrdinalIgnoreCase))

@@ -105,7 +105,6 @@ namespace TACLibrary.ARR
 			Dictionary<string,string> iparams = GetIntensityParameters(chpFileName);
 
 			string arrayId = GetSafeParam(iparams,"affymetrix-array-id");
-			GetSafeParam(iparams,"affymetrix-array-masterfileGUID");
 			string pegPos = GetSafeParam(iparams,"affymetrix-plate-peg-wellposition");
 			string arrayType = GetSafeParam(iparams,"affymetrix-array-type");
 

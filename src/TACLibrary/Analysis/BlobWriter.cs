@@ -62,7 +62,7 @@ namespace TACLibrary.Analysis
                 using (Stream inputStream = File.OpenRead(_chpFilePaths[i]))
                 {
                     CalvinProcessor.OpenCalvinData(inputStream, out CalvinData data);
-                    CalvinHelper.GetSignalDatasetInfo(data, out string inputDataGroupName, out string inputDataSetName, out string inputColumnName, out _);
+                    CalvinHelper.GetSignalDatasetInfo(data, out string inputDataGroupName, out string inputDataSetName, out _, out _);
                     var detectionColumn = data.DataGroups[inputDataGroupName].DataSets[inputDataSetName].Columns.FirstOrDefault(c => "Detection".Equals(c.Name, StringComparison.OrdinalIgnoreCase) && c.Type == CalvinType.Float);
                     if (detectionColumn == null)
                     {

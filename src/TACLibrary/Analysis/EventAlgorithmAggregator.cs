@@ -18,7 +18,7 @@ namespace TACLibrary.Analysis
 
       foreach (var contrast in contrastMatrix.Contrasts)
       {
-        if (contrast.ContrastType != default(ContrastType))
+        if (contrast.ContrastType != ContrastType.Normal)
           continue;
 
         //Splice index information

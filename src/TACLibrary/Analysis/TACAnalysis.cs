@@ -333,7 +333,7 @@ namespace TACLibrary.Analysis
             
             args.Add($"--method=\"{tacResult.AlgorithmSetting.LimmaAnovaOption}\"");
             args.Add($"--dabg_thresh=\"{tacResult.AlgorithmSetting.DABGThreshold.ToString(Utils.EnglishCulture)}\"");
-            args.Add($"--cond_percent_thresh=\"{(((double)tacResult.AlgorithmSetting.PercentageSampleThreshold) / 100.0).ToString(Utils.EnglishCulture)}\"");
+            args.Add($"--cond_percent_thresh=\"{(tacResult.AlgorithmSetting.PercentageSampleThreshold / 100.0).ToString(Utils.EnglishCulture)}\"");
             if(transcriptListFile != null)
             {
                 args.Add($"--transcript_list=\"{transcriptListFile.FilePath}\"");
@@ -825,7 +825,7 @@ namespace TACLibrary.Analysis
                 string file;
                 if(!(ex is OperationCanceledException) && RMABackgroundErrorChecker.Check(this._analysisLogFilePath, out file))
                 {
-                    this._logWriter = this._logWriter = new StreamWriter(this._analysisLogFilePath, true);
+                    this._logWriter = new StreamWriter(this._analysisLogFilePath, true);
                     if(needRenameCEL && tempCelFiles != null)
                     {
                         for(int i = 0; i < tempCelFiles.Count; i++)
@@ -841,7 +841,7 @@ namespace TACLibrary.Analysis
                 }
                 else
                 {
-                    this._logWriter = this._logWriter = new StreamWriter(this._analysisLogFilePath, true);
+                    this._logWriter = new StreamWriter(this._analysisLogFilePath, true);
                     throw;
                 }
             }

@@ -387,7 +387,7 @@ namespace TACLibrary.Config
             {
                 recentFilesInfoWriter = new StreamWriter(this.RecentAnalysisResultsInfoFilePath, false);
 
-                foreach (var recentfile in recentAnalysisResults.OrderBy(result => result.LastOpened).Select(r => r))
+                foreach (var recentfile in recentAnalysisResults.OrderBy(result => result.LastOpened))
                     recentFilesInfoWriter.WriteLine(String.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}", recentfile.FilePath, recentfile.LastOpened.ToString(Utils.EnglishCulture), recentfile.Created.ToString(Utils.EnglishCulture), recentfile.ArrayType, recentfile.AnalysisType, recentfile.FactorNames));
             }
             catch { }

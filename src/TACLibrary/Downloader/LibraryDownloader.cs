@@ -308,7 +308,6 @@ namespace TACLibrary.Downloader
                 Status.StatusMessage = "Finished downloading file(s) from NetAffx";
                 Status.DownloadSpeed = 0;
                 Status.TotalBytes = -1;
-                Status.BytesDownloaded = -1;
                 Status.BytesDownloaded = Status.TotalBytes;
                 Status.OverallProgress = 1;
                 RaiseDownloadStatusEvent();

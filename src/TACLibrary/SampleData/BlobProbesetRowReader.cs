@@ -71,9 +71,7 @@ namespace TACLibrary.SampleData
         public void Reset()
         {
             this._currentIndex = -1;
-            var stream = _stream;
-
-            stream.Seek(_dataStartOffset, SeekOrigin.Begin);
+            _stream.Seek(_dataStartOffset, SeekOrigin.Begin);
             Current = null;
         }
     }

@@ -89,9 +89,6 @@ namespace TACLibrary.SplicingAnalysis
             //get PSR cluster score
             var psrScore = GetClusterScore(psrs, upregulated ? SplicingIndexMode.Up : SplicingIndexMode.Down);
 
-            //get average SI of the psrs
-            var si = GetAverageSI(psrs);
-
             //get the neigbouring PSRs outside this cluster
 
             var psrLeft = FindNeighbor(psrs.First(), searchLeft: true);

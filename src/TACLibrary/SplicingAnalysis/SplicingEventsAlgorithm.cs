@@ -135,9 +135,9 @@ namespace TACLibrary.SplicingAnalysis
             {
                 if (contrast.ContrastType != ContrastType.Normal) continue;
 
-                var outputType = (ITableColumn<string>)pjTable.AddColumn(new ColumnIdentifier("event_estimation_type_as", contrast.ContrastIndex), "Event Estimation Name", TableColumnType.Normal, TableValueType.String, default(bool?), null, true);
-                var outputScore = (ITableColumn<float>)pjTable.AddColumn(new ColumnIdentifier("event_estimation_score_as", contrast.ContrastIndex), "Event Estimation Score", TableColumnType.Normal, TableValueType.Float, default(bool?), null, default(bool?));
-                var outputID = (ITableColumn<int>)pjTable.AddColumn(new ColumnIdentifier("event_estimation_id_as", contrast.ContrastIndex), "Event Estimation ID", TableColumnType.Normal, TableValueType.Int, false, null, default(bool?));
+                var outputType = (ITableColumn<string>)pjTable.AddColumn(new ColumnIdentifier("event_estimation_type_as", contrast.ContrastIndex), "Event Estimation Name", TableColumnType.Normal, TableValueType.String, null, null, true);
+                var outputScore = (ITableColumn<float>)pjTable.AddColumn(new ColumnIdentifier("event_estimation_score_as", contrast.ContrastIndex), "Event Estimation Score", TableColumnType.Normal, TableValueType.Float, null, null, null);
+                var outputID = (ITableColumn<int>)pjTable.AddColumn(new ColumnIdentifier("event_estimation_id_as", contrast.ContrastIndex), "Event Estimation ID", TableColumnType.Normal, TableValueType.Int, false, null, null);
 
                 var geneFoldChangeCols = tcTable.GetColumn<float>(new ColumnIdentifier("fold_change", contrast.ContrastIndex), false);
                 var exp1Col = tcTable.GetColumn<bool>(new ColumnIdentifier(ColumnKeys_Analysis.Group_IsExpressed.G1Key, contrast.ContrastIndex), false);
